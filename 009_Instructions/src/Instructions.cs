@@ -103,7 +103,7 @@ namespace Instructions
                 using (var reg_Main = Registry.CurrentUser.OpenSubKey(@"Software\Initex\Proxifier\")) {
                     if (reg_Main != null) {
                         var subKeyNames = reg_Main.GetSubKeyNames();
-                        if (Array.Exists(subKeyNames, sk => sk == "License")) {
+                        if (Array.Exists(subKeyNames, sk => string.Equals(sk, "License", StringComparison.OrdinalIgnoreCase))) { // key names are case-insensitive
                             var key = reg_Main.OpenSubKey("License");
                             if (key != null) {
                                 if (Array.Exists(key.GetValueNames(), sk => sk == "Key")) {
