@@ -37,7 +37,7 @@ namespace App.Reporting
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			public Stream GetBaseStream()
 			{
-				return this.P8K6gPrvi4;
+				return this.stream;
 			}
 
 			/// <summary>
@@ -57,7 +57,7 @@ namespace App.Reporting
 				StreamWriter streamWriter = textWriter as StreamWriter;
 				if (streamWriter != null)
 				{
-					this.P8K6gPrvi4 = (Stream)ColorKeyCodec.KeyValueWriter.GetStreamBase(streamWriter);
+					this.stream = (Stream)ColorKeyCodec.KeyValueWriter.GetStreamBase(streamWriter);
 				}
 			}
 
@@ -199,9 +199,9 @@ namespace App.Reporting
 					return;
 				}
 				ColorKeyCodec.KeyValueWriter.CloseWriter(this.writer);
-				if (this.P8K6gPrvi4 != null)
+				if (this.stream != null)
 				{
-					this.P8K6gPrvi4.Close();
+					this.stream.Close();
 				}
 				this.disposed = true;
 				if (disposing)
@@ -496,7 +496,7 @@ namespace App.Reporting
 						return;
 					}
 					eyMIEtezjCF6CdIUoNF(this.table, key, value);
-					eyMIEtezjCF6CdIUoNF(this.table, (object)this.yOE6FxDDhG(key), new DictionaryEntry(key, value));
+					RHV0baehLFIa8p5yJg8(this.entries, this.yOE6FxDDhG(key), new DictionaryEntry(key, value));
 				}
 			}
 

@@ -328,7 +328,7 @@ internal sealed partial class ColorKeyCodec
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Add2(ElementNode node)
     {
-      if (TableContains(table, node))
+      if (TableContains(table, GetSectionName(node)))
       {
         throw new ArgumentException((string)GetString(3172));
       }

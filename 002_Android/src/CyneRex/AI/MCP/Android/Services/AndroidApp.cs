@@ -172,6 +172,13 @@ namespace CyneRex.AI.MCP.Android.Services
     /// </summary>
     public sealed class PublicApiCallException : Exception
     {
+        public PublicApiCallException(HttpStatusCode statusCode, ApiError error)
+            : base(error.Message)
+        {
+            StatusCode = statusCode;
+            Error = error;
+        }
+
         public HttpStatusCode StatusCode { get; }
         public ApiError Error { get; }
     }

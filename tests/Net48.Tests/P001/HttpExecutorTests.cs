@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using CyneRex.EventArguments.TrafficMonitor;
+using CyneRex.InterfacesLibrary;
+using CyneRex.InterfacesLibrary.Enums.Http;
+using Global.Browser;
+using HttpExecutor;
+using HttpExecutor.Models.TlsClientModels;
+using Xunit;
+
+namespace Net48.Tests.P001
+{
+	/// <summary>Plays the main process: records what workers send.</summary>
+	[ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+	public sealed class RecordingHost : IHttpExecutorHost
+	{
+		public readonly ConcurrentQueue<string> Connected = new ConcurrentQueue<string>(), Requests = new ConcurrentQueue<string>();
+		readonly ConcurrentDictionary<Guid, TaskCompletionSource<object[]>> results = new ConcurrentDictionary<Guid, TaskCompletionSource<object[]>>();
+		TaskCompletionSource<object[]> Slot(Guid g) => results.GetOrAdd(g, _ => new TaskCompletionSource<object[]>());
+		public object[] Result(Guid g) => Slot(g).Task.Wait(20000) ? Slot(g).Task.Result : throw new TimeoutException("no SetResult");
+		public void ConnectToWorker(string workerAddress) => Connected.Enqueue(workerAddress);
+		public void SetResult(Guid guid, string requestStatus, byte[] data, int statusCode, bool redirect, string contentType, string errorMessage, byte[] cookies) =>
+			Slot(guid).TrySetResult(new object[] { statusCode, data, contentType, errorMessage, cookies });
+		public void OnRequestNotify(RequestNotifyEventArgs e) => Requests.Enqueue(e.Url);
+		public void OnResponseNotify(ResponseNotifyEventArgs e) { }
+	}
+
+	/// <summary>A loopback HTTP server, a loopback CONNECT proxy, the recording main process, and the worker started in
+	/// this process with id 7 (a net.pipe client cannot be opened under Mono, so calls go to the worker object).</summary>
+	public sealed class WorkerFixture : IDisposable
+	{
+		public readonly RecordingHost Host = new RecordingHost();
+		public readonly string HostAddress = "net.tcp://127.0.0.1:" + FreePort() + "/host", BaseUrl = "http://127.0.0.1:" + FreePort() + "/";
+		public readonly ConcurrentQueue<string> ProxyTargets = new ConcurrentQueue<string>();
+		public readonly TcpListener Proxy = new TcpListener(IPAddress.Loopback, 0);
+		readonly HttpListener server = new HttpListener();
+		readonly ServiceHost serviceHost;
+
+		public static int FreePort()
+		{
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			try { return ((IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
+		}
+
+		public WorkerFixture()
+		{
+			Global.GlobalSettings.GlobalSettings.Settings.FilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ini");
+			server.Prefixes.Add(BaseUrl);
+			server.Start();
+			new Thread(Serve) { IsBackground = true }.Start();
+			Proxy.Start();
+			new Thread(RunProxy) { IsBackground = true }.Start();
+			serviceHost = new ServiceHost(Host);
+			serviceHost.AddServiceEndpoint(typeof(IHttpExecutorHost), new NetTcpBinding(SecurityMode.None), HostAddress);
+			serviceHost.Open();
+			HttpExecutorWorker.Instance.InitAndRunLoop(Process.GetCurrentProcess().Id, HostAddress, 7);
+		}
+
+		void Serve()
+		{
+			while (server.IsListening)
+			{
+				var c = server.GetContext();
+				c.Response.ContentType = "text/plain; charset=utf-8";
+				c.Response.AppendHeader("Set-Cookie", "sid=abc; Path=/");
+				var body = Encoding.UTF8.GetBytes("hello|" + c.Request.Headers["Cookie"] + "|" + c.Request.UserAgent);
+				c.Response.ContentLength64 = body.Length;
+				c.Response.OutputStream.Write(body, 0, body.Length);
+				c.Response.Close();
+			}
+		}
+
+		void RunProxy()
+		{
+			while (true)
+			{
+				var client = Proxy.AcceptTcpClient();
+				Task.Run(() =>
+				{
+					var s = client.GetStream();
+					var head = "";
+					while (!head.EndsWith("\r\n\r\n")) head += (char)s.ReadByte();
+					var target = head.Split(' ')[1];
+					ProxyTargets.Enqueue(target);
+					var upstream = new TcpClient("127.0.0.1", int.Parse(target.Split(':')[1]));
+					var ok = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+					s.Write(ok, 0, ok.Length);
+					var u = upstream.GetStream();
+					Task.WhenAny(s.CopyToAsync(u), u.CopyToAsync(s)).Wait(10000);
+					client.Close();
+					upstream.Close();
+				});
+			}
+		}
+
+		public void Dispose()
+		{
+			server.Close();
+			Proxy.Stop();
+			serviceHost.Abort();
+		}
+	}
+
+	[CollectionDefinition("P001")]
+	public class P001Collection : ICollectionFixture<WorkerFixture> { }
+
+	[Collection("P001")]
+	public class HttpExecutorTests
+	{
+		readonly WorkerFixture fx;
+		public HttpExecutorTests(WorkerFixture fx) { this.fx = fx; }
+
+		ParseData Request(HttpClientSettings engine, string query, int threadId)
+		{
+			var cookies = new BrowserCookieContainer();
+			cookies.Add(new Cookie("pre", "1", "/", "127.0.0.1"));
+			return new ParseData
+			{
+				TargetAddress = fx.BaseUrl + "?" + query, UserAgent = "UA/1", ThreadId = threadId, Timeout = 10000,
+				HttpClientSetting = engine, Cookies = cookies.Export(),
+			};
+		}
+
+		object[] Run(ParseData data)
+		{
+			var guid = Guid.NewGuid();
+			Assert.Equal(7u, HttpExecutorWorker.Instance.DownloadDirectly(data, guid));
+			return fx.Host.Result(guid);
+		}
+
+		[Fact]
+		public void Worker_ConnectsBack_AndEndsWhenMainProcessIsGone()
+		{
+			Assert.Contains("net.pipe://localhost/httpWorker_" + Process.GetCurrentProcess().Id + "/7/executor", fx.Host.Connected);
+			Assert.Equal((7u, false), HttpExecutorWorker.Instance.GetStatus());
+
+			var main = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false });
+			var exe = typeof(HttpExecutorWorker).Assembly.Location;
+			var worker = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + main.Id + " " + fx.HostAddress + " 3") { UseShellExecute = false });
+			try
+			{
+				var deadline = DateTime.UtcNow.AddSeconds(30);
+				while (!fx.Host.Connected.Any(a => a.EndsWith("_" + main.Id + "/3/executor")) && DateTime.UtcNow < deadline) Thread.Sleep(100);
+				Assert.True(fx.Host.Connected.Any(a => a.EndsWith("_" + main.Id + "/3/executor")), "worker did not connect back");
+				Assert.False(worker.HasExited);
+				main.Kill();
+				Assert.True(worker.WaitForExit(10000), "worker outlived the main process");
+			}
+			finally
+			{
+				if (!main.HasExited) main.Kill();
+				if (!worker.HasExited) worker.Kill();
+			}
+		}
+
+		[Theory]
+		[InlineData(HttpClientSettings.ZENNOLIB)]
+		[InlineData(HttpClientSettings.CHILKAT)]
+		[InlineData(HttpClientSettings.TLSCLIENT)]
+		public void Engine_Request_ReachesSetResult(HttpClientSettings engine)
+		{
+			var data = Request(engine, "e=" + engine, 100 + (int)engine);
+			var r = Run(data);
+			Assert.Equal(200, r[0]);
+			Assert.Equal("hello|pre=1|UA/1", Encoding.UTF8.GetString((byte[])r[1]));
+			Assert.StartsWith("text/plain", (string)r[2]);
+			Assert.Equal("", r[3]);
+			Assert.Equal("abc", BrowserCookieContainer.Import((byte[])r[4]).GetCookies(new Uri(fx.BaseUrl))["sid"].Value);
+			Assert.Contains(data.TargetAddress, fx.Host.Requests);
+		}
+
+		[Fact]
+		public void ZennoLib_ThroughHttpProxy()
+		{
+			var data = Request(HttpClientSettings.ZENNOLIB, "proxy", 200);
+			data.ProxyAddress = "127.0.0.1";
+			data.ProxyPort = ((IPEndPoint)fx.Proxy.LocalEndpoint).Port;
+			data.ProxyProtocol = ProxyProtocolV4.HTTP;
+			var r = Run(data);
+			Assert.Equal(200, r[0]);
+			Assert.Contains("127.0.0.1:" + new Uri(fx.BaseUrl).Port, fx.ProxyTargets);
+		}
+
+		[Theory]
+		[InlineData(HttpClientSettings.ZENNOLIB)]
+		[InlineData(HttpClientSettings.CHILKAT)]
+		[InlineData(HttpClientSettings.TLSCLIENT)]
+		public void Engine_UnreachableProxy_ReportsError(HttpClientSettings engine)
+		{
+			var data = Request(engine, "down", 300);
+			data.ProxyAddress = "127.0.0.1";
+			data.ProxyPort = WorkerFixture.FreePort();
+			var r = Run(data);
+			Assert.Equal(0, r[0]);
+			Assert.Null(r[1]);
+			Assert.NotEqual("", r[3]);
+		}
+
+		[Fact]
+		public void Pool_ReusesPerThreadAndSettings_DropsBroken()
+		{
+			var pool = HttpConnectionPoolZenvalorLib.Instance;
+			var d = new ParseData { ThreadId = 901, TargetAddress = fx.BaseUrl, UserAgent = "UA/1" };
+			var a = pool.GetHttp(d);
+			pool.ReturnHttp(a, d);
+			var b = pool.GetHttp(d);
+			Assert.Same(a, b);
+			Assert.NotSame(b, pool.GetHttp(d)); // in use: another client
+			Assert.NotSame(b, pool.GetHttp(new ParseData { ThreadId = 902, TargetAddress = fx.BaseUrl, UserAgent = "UA/1" }));
+			pool.ReturnHttp(b, d);
+			pool.RemoveBrokenHttp(b);
+			Assert.NotSame(b, pool.GetHttp(d));
+		}
+
+		[Fact]
+		public void ClosePool_ClosesTheThreadsChilkatObject()
+		{
+			Run(Request(HttpClientSettings.CHILKAT, "close", 400));
+			var http = HttpConnectionPoolChilkat.Instance.GetHttp(400);
+			HttpExecutorWorker.Instance.ClosePool(400);
+			Assert.NotSame(http, HttpConnectionPoolChilkat.Instance.GetHttp(400));
+		}
+
+		[Theory]
+		[InlineData("data:text/plain;base64,aGk=", "hi")]
+		[InlineData("aGk=", "hi")]
+		[InlineData("not base64!", "not base64!")]
+		[InlineData(null, "")]
+		public void TlsResponse_DecodesBody(string body, string expected)
+		{
+			var dto = new ProxyHttpResponseDto
+			{
+				Status = 200, Body = body, UsedProtocol = "http/2",
+				Headers = new System.Collections.Generic.Dictionary<string, string[]> { ["Content-Type"] = new[] { "text/plain" }, ["Set-Cookie"] = new[] { "a=b" } },
+			};
+			var response = new CustomHttpResponse(dto, true);
+			Assert.Equal(expected, Encoding.UTF8.GetString(response.Content.ReadAsByteArrayAsync().Result));
+			Assert.Equal(new[] { "Content-Type" }, response.Content.Headers.Select(h => h.Key));
+			Assert.Equal(new Version(2, 0), response.Version);
+		}
+	}
+}
