@@ -38,6 +38,7 @@ namespace CyneRex.AI.Chat.Api
             });
 
             HttpConfiguration config = new HttpConfiguration();
+            config.DependencyResolver = new AIDependencyResolver(app.GetServices());
             config.AddApiVersioning(
                 options =>
                 {

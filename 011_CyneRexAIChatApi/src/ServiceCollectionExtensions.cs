@@ -78,6 +78,7 @@ namespace CyneRex.AI.Chat.Api
             // A factory is used so the logger comes from the container; history options are always
             // defaults, 100 chats.
             services.AddSingleton<ChatHistoryStore>(sp => new ChatHistoryStore(
+                storeDir: null,
                 options: new ChatHistoryOptions(),
                 logger: sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ChatHistoryStore>>()));
 

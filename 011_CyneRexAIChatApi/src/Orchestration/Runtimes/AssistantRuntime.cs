@@ -16,7 +16,7 @@ namespace CyneRex.AI.Chat.Api.Orchestration.Runtimes;
 /// Forwards chat turns to an agent host over HTTP, either as one reply or as a line stream, and can
 /// cancel a session.
 /// </summary>
-public sealed class AssistantRuntime : IAssistantRuntime
+public sealed partial class AssistantRuntime : IAssistantRuntime
 {
     private readonly Uri _assistantChatEndpoint;
     private readonly Uri _assistantChatStreamEndpoint;

@@ -1,0 +1,19 @@
+using System.Net.Http;
+
+namespace CyneRex.AI.Chat.Api.Orchestration.Runtimes
+{
+    /// <summary>Presents the ingress secret on the calls to the orchestrator.</summary>
+    public static class OrchestratorIngress
+    {
+        /// <summary>Sets the X-Zenvalor-Ai-Ingress header on every request of the client; null or empty leaves it alone.</summary>
+        public static void Present(HttpClient client, string secret)
+        {
+            if (string.IsNullOrEmpty(secret)) return;
+            lock (client)
+            {
+                client.DefaultRequestHeaders.Remove(ChatApiIngress.HeaderName);
+                client.DefaultRequestHeaders.TryAddWithoutValidation(ChatApiIngress.HeaderName, secret);
+            }
+        }
+    }
+}
