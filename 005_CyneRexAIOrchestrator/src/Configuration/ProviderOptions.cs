@@ -1,8 +1,8 @@
 namespace CyneRex.AI.Orchestrator.Configuration
 {
     /// <summary>
-    /// Only the output-budget retry switch lives here; it defaults to on, so fallback applies
-    /// unless configuration sets it false.
+    /// The output-budget retry switch (on by default, so fallback applies unless configuration
+    /// sets it false) and the transient-failure retry budget.
     /// </summary>
     public sealed class ProviderOptions
     {
@@ -10,5 +10,11 @@ namespace CyneRex.AI.Orchestrator.Configuration
         /// When true, try the next recognized output-budget parameter only after a concrete model rejection.
         /// </summary>
         public bool AdaptiveParameterFallback { get; set; } = true;
+
+        /// <summary>Retries of a provider round-trip after a 429/500/503/504.</summary>
+        public int MaxRetries { get; set; } = 3;
+
+        /// <summary>First backoff delay in milliseconds; doubled on every further retry.</summary>
+        public int RetryBaseDelayMs { get; set; } = 500;
     }
 }

@@ -339,6 +339,19 @@ namespace CyneRex.AI.Orchestrator.Http
             return match.Groups[1].Value;
         }
 
+        // Reads a provider's retry delay in seconds out of an error body ("retryAfter",
+        // "retry_after" or "retryAfterSeconds", as a number or a numeric string, at any depth).
+        internal static bool TryReadRetryAfterSeconds(string responseContent, out double seconds)
+        {
+            seconds = 0;
+            if (string.IsNullOrEmpty(responseContent))
+                return false;
+            var match = Regex.Match(responseContent,
+                "\"retry_?after(?:_?seconds)?\"\\s*:\\s*\"?(\\d+(?:\\.\\d+)?)", RegexOptions.IgnoreCase);
+            return match.Success && double.TryParse(match.Groups[1].Value,
+                System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out seconds);
+        }
+
         private async Task WriteAsync(HttpListenerResponse resp, int statusCode,
             OrchestratorResponse body, CancellationToken ct)
         {

@@ -75,7 +75,7 @@ internal class McpToolsLoader : IMcpToolsLoader
                         new SseClientTransportOptions
                         {
                             Endpoint = new Uri(endpoint),
-                            UseStreamableHttp = true,
+                            TransportMode = HttpTransportMode.StreamableHttp,
                             AdditionalHeaders = headers,
                         });
                     // Linked to the caller's token, so either caller cancellation or the 30 s

@@ -145,8 +145,8 @@ namespace Net48.Tests.P001
 			Assert.Equal((7u, false), HttpExecutorWorker.Instance.GetStatus());
 
 			var main = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false });
-			var exe = typeof(HttpExecutorWorker).Assembly.Location;
-			var worker = Process.Start(new ProcessStartInfo("bash", "-c 'env > /tmp/h7/child.env; mono \"" + exe + "\" " + main.Id + " " + fx.HostAddress + " 3 > /tmp/h7/child.log 2>&1'") { UseShellExecute = false });
+			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HttpExecutor.exe"); // xunit runs a shadow copy
+			var worker = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + main.Id + " " + fx.HostAddress + " 3") { UseShellExecute = false });
 			try
 			{
 				var deadline = DateTime.UtcNow.AddSeconds(30);
