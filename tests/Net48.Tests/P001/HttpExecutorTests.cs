@@ -5,8 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.ServiceModel;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using CyneRex.EventArguments.TrafficMonitor;
@@ -70,7 +72,8 @@ namespace Net48.Tests.P001
 		{
 			while (server.IsListening)
 			{
-				var c = server.GetContext();
+				HttpListenerContext c;
+				try { c = server.GetContext(); } catch (Exception) { return; } // closed
 				c.Response.ContentType = "text/plain; charset=utf-8";
 				c.Response.AppendHeader("Set-Cookie", "sid=abc; Path=/");
 				var body = Encoding.UTF8.GetBytes("hello|" + c.Request.Headers["Cookie"] + "|" + c.Request.UserAgent);
@@ -84,7 +87,8 @@ namespace Net48.Tests.P001
 		{
 			while (true)
 			{
-				var client = Proxy.AcceptTcpClient();
+				TcpClient client;
+				try { client = Proxy.AcceptTcpClient(); } catch (Exception) { return; } // stopped
 				Task.Run(() =>
 				{
 					var s = client.GetStream();
@@ -105,9 +109,21 @@ namespace Net48.Tests.P001
 
 		public void Dispose()
 		{
+			// The worker's channel and host are its private fields (nothing in the worker closes them). They are closed
+			// once its last result has been delivered: a SetResult still waiting for its reply would fail, and the
+			// worker ends its process (here the test host) when a result cannot be delivered.
+			object Field(string name) => typeof(HttpExecutorWorker).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(HttpExecutorWorker.Instance);
+			for (int i = 0; i < 100 && (long)Field("currentTaskCount") > 0; i++) Thread.Sleep(50);
+			((ServiceHost)Field("host")).Abort();
+			// Mono's net.pipe listener still waits for a connection after its host is closed, and Mono can crash
+			// unloading the test domain under that wait: one connection ends it. Mono leaves the pipe's socket file.
+			var pipe = "httpWorker_" + Process.GetCurrentProcess().Id + "\\7\\executor";
+			try { using (var c = new System.IO.Pipes.NamedPipeClientStream(".", pipe)) c.Connect(1000); } catch (Exception) { }
+			try { File.Delete(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipe)); } catch (Exception) { }
+			((ICommunicationObject)((Global.WcfHelpers.WcfKeeper<IHttpExecutorHost>)Field("hostChannel")).Service).Abort();
+			serviceHost.Abort();
 			server.Close();
 			Proxy.Stop();
-			serviceHost.Abort();
 		}
 	}
 
@@ -139,28 +155,30 @@ namespace Net48.Tests.P001
 		}
 
 		[Fact]
-		public void Worker_ConnectsBack_AndEndsWhenMainProcessIsGone()
+		public void Worker_StartsWithItsArguments_AndEndsWhenMainProcessIsGone()
 		{
 			Assert.Contains("net.pipe://localhost/httpWorker_" + Process.GetCurrentProcess().Id + "/7/executor", fx.Host.Connected);
 			Assert.Equal((7u, false), HttpExecutorWorker.Instance.GetStatus());
 
-			var main = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false });
-			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HttpExecutor.exe"); // xunit runs a shadow copy
-			var worker = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + main.Id + " " + fx.HostAddress + " 3") { UseShellExecute = false });
-			try
+			// The main-process stand-in starts a worker process with its own pid and exits once it has connected back.
+			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HttpExecutorHost.exe"); // xunit runs a shadow copy
+			var host = new Process { StartInfo = new ProcessStartInfo("mono", "\"" + exe + "\" " + WorkerFixture.FreePort()) { UseShellExecute = false, RedirectStandardOutput = true } };
+			var output = new StringBuilder();
+			var closed = new ManualResetEventSlim();
+			// The worker shares the stand-in's output, so the output closes only when the worker has ended too.
+			host.OutputDataReceived += (s, e) => { if (e.Data == null) closed.Set(); else lock (output) output.AppendLine(e.Data); };
+			host.Start();
+			host.BeginOutputReadLine();
+			var ended = closed.Wait(30000);
+			var worker = Regex.Match(output.ToString(), @"Started worker (\d+)");
+			if (!ended)
 			{
-				var deadline = DateTime.UtcNow.AddSeconds(30);
-				while (!fx.Host.Connected.Any(a => a.EndsWith("_" + main.Id + "/3/executor")) && DateTime.UtcNow < deadline) Thread.Sleep(100);
-				Assert.True(fx.Host.Connected.Any(a => a.EndsWith("_" + main.Id + "/3/executor")), "worker did not connect back");
-				Assert.False(worker.HasExited);
-				main.Kill();
-				Assert.True(worker.WaitForExit(10000), "worker outlived the main process");
+				if (!host.HasExited) host.Kill();
+				if (worker.Success) Process.GetProcessById(int.Parse(worker.Groups[1].Value)).Kill();
 			}
-			finally
-			{
-				if (!main.HasExited) main.Kill();
-				if (!worker.HasExited) worker.Kill();
-			}
+			Assert.True(ended, "the worker outlived the main process");
+			Assert.True(worker.Success);
+			Assert.Contains("ConnectToWorker net.pipe://localhost/httpWorker_" + host.Id + "/1/executor", output.ToString());
 		}
 
 		[Theory]

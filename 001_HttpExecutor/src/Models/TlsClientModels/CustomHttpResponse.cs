@@ -42,7 +42,9 @@ namespace HttpExecutor.Models.TlsClientModels
             // or an unparsable value fall back to 1.1.
             if (!string.IsNullOrWhiteSpace(protocol) && protocol.StartsWith("http/"))
             {
-                if (Version.TryParse(protocol.Substring(5), out var parsed))
+                // Version.TryParse needs a minor part, so a bare major such as "2" gets ".0".
+                var number = protocol.Substring(5);
+                if (Version.TryParse(number.IndexOf('.') < 0 ? number + ".0" : number, out var parsed))
                 {
                     return parsed;
                 }
