@@ -615,7 +615,7 @@ public partial class AIOrchestrator
             clean = sentence[ThinkTag.Length..].Trim();
             // The eight-character minimum keeps short fragments such as a bare tag or a couple of
             // words from counting as reasoning.
-            return clean.Length >= 8;
+            return clean.Length >= MinLlmThinkingLength;
         }
         clean = string.Empty;
         return false;

@@ -115,23 +115,22 @@ public partial class AIOrchestrator
             };
             var chatService = kernel.GetRequiredService<IChatCompletionService>();
 
-            string? reply;
+            string reply;
             long? promptTokens, completionTokens, totalTokens;
-            var adapted = false;
             while (true)
             {
                 try
                 {
-                    var current = settings;
                     (reply, promptTokens, completionTokens, totalTokens) = await WithRetryAsync(
-                        () => StreamWithLlmThinkingAsync(chatService, kernel, history, current, progress, sessionId, turnCt),
+                        () => StreamWithLlmThinkingAsync(chatService, kernel, history, settings, progress, sessionId, turnCt),
                         turnCt).ConfigureAwait(false);
                     break;
                 }
                 catch (HttpOperationException ex) when (ex.StatusCode == HttpStatusCode.BadRequest)
                 {
-                    // One retry without a parameter the model refused; anything else is classified.
-                    var retry = adapted ? null : TryBuildRetrySettings(ex.ResponseContent ?? string.Empty, settings, modelId, sessionId);
+                    // One retry without a parameter the model refused (a second refusal finds it already
+                    // dropped and gets null); anything else is classified.
+                    var retry = TryBuildRetrySettings(ex.ResponseContent ?? string.Empty, settings, modelId, sessionId);
                     if (retry is null)
                     {
                         var classified = ClassifyBadRequest(ex, modelId, sessionId);
@@ -140,11 +139,9 @@ public partial class AIOrchestrator
                     }
                     TrimMessagesAfterLastUserMessage(history);
                     settings = retry;
-                    adapted = true;
                 }
             }
 
-            reply ??= string.Empty;
             if (string.IsNullOrWhiteSpace(reply)
                 && kernel.Data.TryGetValue(FinishReasonDataKey, out var finish)
                 && string.Equals(finish?.ToString(), "length", StringComparison.OrdinalIgnoreCase))
@@ -236,7 +233,7 @@ public partial class AIOrchestrator
     /// <c>[think]</c> sentences into <c>llm_thinking</c> events and completed tool rounds into
     /// <c>agent_step</c> events, and sums the token usage of all rounds.
     /// </summary>
-    private async Task<(string? Reply, long? PromptTokens, long? CompletionTokens, long? TotalTokens)> StreamWithLlmThinkingAsync(
+    private async Task<(string Reply, long? PromptTokens, long? CompletionTokens, long? TotalTokens)> StreamWithLlmThinkingAsync(
         IChatCompletionService         chatService,
         Kernel                         kernel,
         ChatHistory                    history,
@@ -306,7 +303,7 @@ public partial class AIOrchestrator
                     var sentence = pending.ToString(0, boundary + 1);
                     pending.Remove(0, boundary + 1);
                     sentence = sentence[(sentence.LastIndexOf('\n') + 1)..].Trim();
-                    if (IsThinkSentence(sentence, out var clean) && clean.Length >= MinLlmThinkingLength)
+                    if (IsThinkSentence(sentence, out var clean))
                         await EmitLlmThinkingAsync(progress, sessionId, AgentProgressText.Preview(clean, 300), ct).ConfigureAwait(false);
                 }
             }
@@ -327,7 +324,7 @@ public partial class AIOrchestrator
         }
 
         var tail = pending.ToString().Trim();
-        if (IsThinkSentence(tail, out var lastThought) && lastThought.Length >= MinLlmThinkingLength)
+        if (IsThinkSentence(tail, out var lastThought))
             await EmitLlmThinkingAsync(progress, sessionId, AgentProgressText.Preview(lastThought, 300), ct).ConfigureAwait(false);
         LogRoundUsage(sessionId, ++round, usage.CommitRound());
 

@@ -49,7 +49,7 @@ namespace FreeZpLlmService
                 try { ctx = listener.GetContext(); } catch { return; }
                 int status = 200;
                 string reply;
-                try { lock (keys) reply = Handle(ctx.Request, ref status); }
+                try { reply = Handle(ctx.Request, ref status); }
                 catch (Exception e) { status = 400; reply = e.Message; }
                 byte[] bytes = Encoding.UTF8.GetBytes(reply);
                 ctx.Response.StatusCode = status;

@@ -19,9 +19,9 @@ public static class AndroidRoutes
         public string? Applications { get; set; }
     }
 
-    public static void Map(WebApplication app)
+    public static void Map(RouteGroupBuilder api, IConfiguration config)
     {
-        var devices = (app.Configuration.GetSection("Android:Devices").Get<List<Device>>() ?? []).ToDictionary(d => d.Id);
+        var devices = (config.GetSection("Android:Devices").Get<List<Device>>() ?? []).ToDictionary(d => d.Id);
         object Meta(Device d) => new { id = d.Id, name = d.Name, title = d.Title, isRunning = d.IsRunning };
         IResult With(int id, Func<Device, object> answer)
         {
@@ -29,7 +29,6 @@ public static class AndroidRoutes
                 return devices.TryGetValue(id, out var d) ? Results.Json(answer(d)) : Error(404, "not_found", $"Device {id} not found.");
         }
 
-        var api = app.MapGroup(ApiRoot);
         MapOperation(api, "devices_list", () => { lock (devices) return Results.Json(new { devices = devices.Values.OrderBy(d => d.Id).Select(Meta).ToList() }); });
         MapOperation(api, "device_get", (int id) => With(id, Meta));
         MapOperation(api, "device_start", (int id) => With(id, d => { d.IsRunning = true; return new { success = true }; }));

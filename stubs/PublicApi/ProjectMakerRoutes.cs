@@ -138,7 +138,7 @@ internal static class ProjectMakerRoutes
             if (ordered.Count != current.Count || ordered.Any(s => s is null) || ordered.Distinct().Count() != current.Count)
                 return Error(409, "failed_precondition", "List every input setting exactly once.");
             p.InputSettings = ordered!;
-            return Results.Json(new ReorderInputSettingsResult { Names = current.Count == 0 ? [] : p.InputSettings.Select(s => s.Name).ToList() });
+            return Results.Json(new ReorderInputSettingsResult { Names = p.InputSettings.Select(s => s.Name).ToList() });
         }));
         MapOperation(api, "project_input_settings_block_delete", Locked0(() =>
         {
@@ -234,9 +234,10 @@ internal static class ProjectMakerRoutes
         LayoutConflictDto? conflict = null;
         var candidate = new LayoutRect { Id = "copy", IsGroup = true, Width = ProjectState.GroupWidth, Height = ProjectState.Height(source) };
         // Given coordinates are tried as they are; otherwise step down and to the right of the original.
-        for (int step = x.HasValue ? 0 : 1; step <= (x.HasValue ? 0 : 20); step++)
+        var spots = x.HasValue ? [(x.Value, y!.Value)] : Enumerable.Range(1, 20).Select(step => (source.X + 40 * step, source.Y + 40 * step));
+        foreach (var spot in spots)
         {
-            (candidate.X, candidate.Y) = x.HasValue ? (x.Value, y!.Value) : (source.X + 40 * step, source.Y + 40 * step);
+            (candidate.X, candidate.Y) = spot;
             conflict = LayoutPlanner.FindConflictsForRect(rects, candidate);
             if (conflict is null) break;
         }

@@ -49,7 +49,7 @@ public static class StubServer
         var api = app.MapGroup(ApiRoot);
         MapOperation(api, "capabilities", () => Capabilities(app, host));
         ProjectMakerRoutes.Map(api, new ProjectState());
-        AndroidRoutes.Map(app);
+        AndroidRoutes.Map(api, app.Configuration);
         return app;
     }
 

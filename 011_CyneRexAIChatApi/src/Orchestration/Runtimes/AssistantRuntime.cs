@@ -31,15 +31,8 @@ public sealed partial class AssistantRuntime : IAssistantRuntime
     public string? IngressSecret { set => OrchestratorIngress.Present(_http, value); }
 
     public AssistantRuntime(Uri agentHostBaseUrl, params Uri[] mcpEndpoints)
+        : this(agentHostBaseUrl, "assistant", mcpEndpoints)
     {
-        if (agentHostBaseUrl == null) throw new ArgumentNullException(nameof(agentHostBaseUrl));
-        // Relative URIs resolve against the base, so a base without a trailing slash drops its
-        // last path segment.
-        _assistantChatEndpoint = new Uri(agentHostBaseUrl, "assistant/chat");
-        _assistantChatStreamEndpoint = new Uri(agentHostBaseUrl, "assistant/chat/stream");
-        _cancelEndpoint = new Uri(agentHostBaseUrl, "cancel");
-        // A null params array becomes empty; a null element inside it would throw here.
-        _mcpEndpoints = (mcpEndpoints ?? Array.Empty<Uri>()).Select(e => e.ToString()).ToArray();
     }
 
     public Task<string> ExecuteAsync(

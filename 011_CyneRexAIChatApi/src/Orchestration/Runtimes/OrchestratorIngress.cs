@@ -8,12 +8,14 @@ namespace CyneRex.AI.Chat.Api.Orchestration.Runtimes
         /// <summary>Sets the X-Zenvalor-Ai-Ingress header on every request of the client; null or empty leaves it alone.</summary>
         public static void Present(HttpClient client, string secret)
         {
-            if (string.IsNullOrEmpty(secret)) return;
-            lock (client)
+            new ChatApiIngress(secret).PresentTo((name, value) =>
             {
-                client.DefaultRequestHeaders.Remove(ChatApiIngress.HeaderName);
-                client.DefaultRequestHeaders.TryAddWithoutValidation(ChatApiIngress.HeaderName, secret);
-            }
+                lock (client)
+                {
+                    client.DefaultRequestHeaders.Remove(name);
+                    client.DefaultRequestHeaders.TryAddWithoutValidation(name, value);
+                }
+            });
         }
     }
 }
