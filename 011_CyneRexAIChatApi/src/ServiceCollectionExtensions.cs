@@ -2,6 +2,7 @@ using System;
 using Microsoft.Extensions.DependencyInjection;
 using CyneRex.AI.Abstracts.Interfaces;
 using CyneRex.AI.Application;
+using CyneRex.AI.Application.Services;
 using CyneRex.AI.Chat.Api.Controllers;
 using CyneRex.AI.Chat.Api.Orchestration;
 using CyneRex.AI.Chat.Api.Orchestration.Abstractions;
@@ -43,6 +44,11 @@ namespace CyneRex.AI.Chat.Api
             services.AddTransient<AIController>();
             // Registered as a prebuilt instance, so startup and every consumer share one secret.
             services.AddSingleton(new ChatApiIngress(options.IngressSecret));
+            // The tool list comes from the MCP servers that the runtimes below hand to the orchestrator.
+            services.AddSingleton(sp => new ToolManagementService(
+                new[] { options.BrowserMcpEndpoint, options.ProjectMcpEndpoint, options.ZenvalorPosterMcpEndpoint },
+                sp.GetRequiredService<ChatApiIngress>(),
+                sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ToolManagementService>>()));
             services.AddSingleton<IAIServiceManager, AIServiceManager>();
             // Several IAIService registrations: resolving IEnumerable<IAIService> yields all five,
             // while a single IAIService resolves the last registered, PerplexitySonar.

@@ -5,10 +5,9 @@ namespace CyneRex.AI.Application
 {
     public static class ApplicationServiceCollectionExtensions
     {
-        /// <summary>Registers the chat's tool list, configuration and session registry.</summary>
+        /// <summary>Registers the chat's configuration and session registry.</summary>
         public static IServiceCollection AddApplicationServices(this IServiceCollection services)
         {
-            services.AddSingleton<ToolManagementService>();
             services.AddSingleton<ChatConfigurationService>();
             services.AddSingleton<ChatSessionService>();
             return services;

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -18,6 +20,27 @@ namespace Net48.Tests.P011
         public const string Secret = "s3cret";
         public FakeOrchestrator Orchestrator { get; } = new FakeOrchestrator();
         public string HistoryDir { get; } = Path.Combine(Path.GetTempPath(), "p011-" + Guid.NewGuid().ToString("N"));
+        public string McpUrl { get; } = $"http://127.0.0.1:{FakeOrchestrator.FreePort()}/";
+        private readonly Process _mcpServer;
+
+        /// <summary>Starts the built 004 MCP server on McpUrl with the ingress secret handed down, as a host launches it.</summary>
+        public ChatApiFixture()
+        {
+            var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(root.FullName, "Program.sln"))) root = root.Parent;
+            var dll = Directory.GetFiles(Path.Combine(root.FullName, "004_ProjectMaker", "bin"), "CyneRex.AI.MCP.ProjectMaker.dll", SearchOption.AllDirectories).First();
+            _mcpServer = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {McpUrl} --inherit-tokens")
+                { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false });
+            _mcpServer.ErrorDataReceived += (s, e) => { };
+            _mcpServer.BeginErrorReadLine();
+            _mcpServer.StandardInput.Write("IngressSecret=" + Secret + "\n\n");
+            _mcpServer.StandardInput.Flush();
+            for (var sw = Stopwatch.StartNew(); ; System.Threading.Thread.Sleep(200))
+            {
+                try { using (var tcp = new TcpClient("127.0.0.1", new Uri(McpUrl).Port)) break; }
+                catch (SocketException) when (sw.Elapsed < TimeSpan.FromSeconds(30) && !_mcpServer.HasExited) { }
+            }
+        }
 
         public (IDisposable Server, HttpClient Client) StartHost()
         {
@@ -26,6 +49,8 @@ namespace Net48.Tests.P011
             s["OrchestratorUrl"] = Orchestrator.Url;
             s["IngressSecret"] = Secret;
             s["HistoryDir"] = HistoryDir;
+            s["ProjectMcpEndpoint"] = McpUrl;
+            s["BrowserMcpEndpoint"] = s["RunnerMcpEndpoint"] = $"http://127.0.0.1:{FakeOrchestrator.FreePort()}/";
             s["OpenAI.ServerEndpoint"] = Orchestrator.Url + "v1";
             s["OpenAI.FactoryModels"] = "gpt-4o";
             var server = ChatHost.Start(s);
@@ -36,6 +61,7 @@ namespace Net48.Tests.P011
 
         public void Dispose()
         {
+            if (!_mcpServer.HasExited) _mcpServer.Kill();
             Orchestrator.Dispose();
             try { Directory.Delete(HistoryDir, true); } catch (IOException) { }
         }
@@ -165,7 +191,6 @@ namespace Net48.Tests.P011
 
         [Theory]
         [InlineData("health")]
-        [InlineData("tools")]
         [InlineData("ui-config")]
         [InlineData("config")]
         [InlineData("services")]
@@ -175,6 +200,15 @@ namespace Net48.Tests.P011
             Assert.Equal(HttpStatusCode.OK, status);
             if (route == "services")
                 Assert.Equal(ChatHost.ModuleNames.OrderBy(n => n), body.EnumerateArray().Select(s => s.GetProperty("id").GetString()).OrderBy(n => n));
+        }
+
+        [Fact]
+        public async Task Tools_lists_what_the_running_mcp_server_offers_and_skips_the_others()
+        {
+            var (status, body) = await Send(HttpMethod.Get, "tools");
+            Assert.Equal(HttpStatusCode.OK, status);
+            var layout = body.EnumerateArray().Single(t => t.GetProperty("Name").GetString() == "get_layout");
+            Assert.StartsWith("Returns the frame of every group", layout.GetProperty("Description").GetString());
         }
 
         [Fact]
