@@ -104,8 +104,8 @@ namespace CyneRex.VsExt.VsTools
 			var  outputType = ReadProperty(projRoot, "OutputType", projConfigName)?.Value ?? "Library";
 			string outputPathToUse;
 			// Example: C:\p\App + bin\Release + net6.0 + App.dll gives
-			// C:\p\App\bin\Release\net6.0\App.dll.
-			outputPathToUse = Path.Combine(Path.GetDirectoryName(projectBuild.ProjectPath), outputPath, targetFramework, assemblyName.Value + ".dll");
+			// C:\p\App\bin\Release\net6.0\App.dll. The output path's '\' separators become the machine's own.
+			outputPathToUse = Path.Combine(Path.GetDirectoryName(projectBuild.ProjectPath), outputPath.Replace('\\', Path.DirectorySeparatorChar), targetFramework, assemblyName.Value + ".dll");
 			// Any OutputType other than Library, such as Exe or WinExe, is reported with an .exe
 			// extension.
 			if (outputType != "Library")
@@ -136,7 +136,8 @@ namespace CyneRex.VsExt.VsTools
 			if (projectConfig.Value == null)
 				throw new VisualStudioToolsException(string.Format(CyneRex_VsExt_VsToolsStringResources.конфигурация_projconfigname_не_на,
 						solutionConfig.FullName, projectName, pathToSolution));
-			return new SolutionProjectBuild(project.AbsolutePath, projectConfig.Value.FullName);
+			// The .sln writes the project path with '\', which Microsoft.Build keeps as it is off Windows.
+			return new SolutionProjectBuild(project.AbsolutePath.Replace('\\', Path.DirectorySeparatorChar), projectConfig.Value.FullName);
 		}
 
 		private static SolutionProjectBuild ReadSlnxProjectBuild(string pathToSolution, string solutionConfiguration, string projectName)

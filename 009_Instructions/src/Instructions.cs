@@ -103,7 +103,7 @@ namespace Instructions
                 using (var reg_Main = Registry.CurrentUser.OpenSubKey(@"Software\Initex\Proxifier\")) {
                     if (reg_Main != null) {
                         var subKeyNames = reg_Main.GetSubKeyNames();
-                        if (Array.Exists(subKeyNames, sk => string.Equals(sk, "License", StringComparison.OrdinalIgnoreCase))) { // key names are case-insensitive
+                        if (Array.Exists(subKeyNames, sk => sk == "License")) {
                             var key = reg_Main.OpenSubKey("License");
                             if (key != null) {
                                 if (Array.Exists(key.GetValueNames(), sk => sk == "Key")) {
@@ -358,6 +358,7 @@ namespace Instructions
             // PathList is taken from the file-list action when the list is built. Removal
             // therefore works on the same list object that the earlier step fills.
             result.Add(removeFilesAction);
+            result.Add(uninstallProxifierAction);
             result.Add(unregisterAction);
 			
             return result;

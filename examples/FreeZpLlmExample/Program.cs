@@ -13,13 +13,17 @@ static class Program
         var client = new FreeZpLlmHostClient(_ => Task.FromResult(args[1]), args[0], () => "example-member");
         Console.WriteLine("Service: " + client.ServiceBaseUrl);
         string key = client.GetAiKeyAsync(null, ct).Result;
-        Console.WriteLine("Key: " + key);
+        Console.WriteLine("Key: " + (string.IsNullOrEmpty(key) ? "no key" : key));
         string again = client.GetAiKeyAsync(null, ct).Result;
-        Console.WriteLine(again == key ? "Again: same key (cached)" : "Again: renewed key " + again);
+        Console.WriteLine(string.IsNullOrEmpty(again) ? "Again: no key" : again == key ? "Again: same key (cached)" : "Again: renewed key " + again);
         foreach (var plan in new[] { FreeZpLlmPlan.Small, FreeZpLlmPlan.Medium })
         {
-            FreeZpLlmQuotaInfo q = client.GetQuotaAsync(plan, ct).Result;
-            Console.WriteLine("Quota {0}: used {1}, limit {2}, remaining {3}, resets {4}", q.Plan, q.Used, q.Limit, q.Remaining, q.ResetAtUtc);
+            try
+            {
+                FreeZpLlmQuotaInfo q = client.GetQuotaAsync(plan, ct).Result;
+                Console.WriteLine("Quota {0}: used {1}, limit {2}, remaining {3}, resets {4}", q.Plan, q.Used, q.Limit, q.Remaining, q.ResetAtUtc);
+            }
+            catch (AggregateException e) { Console.WriteLine("Quota {0}: {1}", plan, e.InnerException.Message); }
         }
         string replaced = client.GetAiKeyAsync(again, ct).Result;
         Console.WriteLine("Rejected key replaced: " + (replaced != null && replaced != again));

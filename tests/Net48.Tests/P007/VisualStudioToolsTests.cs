@@ -11,7 +11,7 @@ namespace Net48.Tests.P007
     public class VisualStudioToolsTests : IDisposable
     {
         private const string Sln = "Microsoft Visual Studio Solution File, Format Version 12.00\r\n" +
-            "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"App\", \"App.csproj\", \"{D27E361A-147A-439D-8E0D-FA45E548B25B}\"\r\nEndProject\r\n" +
+            "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"App\", \"App\\App.csproj\", \"{D27E361A-147A-439D-8E0D-FA45E548B25B}\"\r\nEndProject\r\n" +
             "Global\r\n\tGlobalSection(SolutionConfigurationPlatforms) = preSolution\r\n\t\tDebug|Any CPU = Debug|Any CPU\r\n\t\tRelease|Any CPU = Release|Any CPU\r\n\tEndGlobalSection\r\n" +
             "\tGlobalSection(ProjectConfigurationPlatforms) = postSolution\r\n" +
             "\t\t{D27E361A-147A-439D-8E0D-FA45E548B25B}.Debug|Any CPU.ActiveCfg = Debug|Any CPU\r\n" +
@@ -71,17 +71,17 @@ namespace Net48.Tests.P007
         {
             Write("App/App.csproj", string.Format(SdkProject, "<AssemblyName>App</AssemblyName>"));
             string output = VisualStudioTools.GetOutputFilename(Write("Demo.slnx", Slnx), "Release|Any CPU", "App");
-            Assert.Equal(Path.Combine(_dir, "App", @"bin\Release", "net48", "App.exe"), output);
+            Assert.Equal(Path.Combine(_dir, "App", "bin", "Release", "net48", "App.exe"), output);
         }
 
         [Fact]
         public void OutputFileTakesTheOutputPathOfTheMappedConfiguration()
         {
-            Write("App.csproj", "<Project><PropertyGroup><AssemblyName>Lib</AssemblyName><OutputType>Library</OutputType></PropertyGroup>" +
+            Write("App/App.csproj", "<Project><PropertyGroup><AssemblyName>Lib</AssemblyName><OutputType>Library</OutputType></PropertyGroup>" +
                                 "<PropertyGroup Condition=\" '$(Configuration)|$(Platform)' == 'Debug|AnyCPU' \"><OutputPath>bin\\Debug\\</OutputPath></PropertyGroup>" +
                                 "<PropertyGroup Condition=\" '$(Configuration)|$(Platform)' == 'Release|AnyCPU' \"><OutputPath>out\\rel\\</OutputPath></PropertyGroup></Project>");
             string output = VisualStudioTools.GetOutputFilename(Write("Demo.sln", Sln), "Release|Any CPU", "App");
-            Assert.Equal(Path.Combine(_dir, @"out\rel\", "Lib.dll"), output);
+            Assert.Equal(Path.Combine(_dir, "App", "out", "rel", "Lib.dll"), output);
         }
 
         [Theory]

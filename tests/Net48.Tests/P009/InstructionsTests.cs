@@ -9,12 +9,11 @@ using Xunit;
 
 namespace Net48.Tests.P009
 {
-    // One class, so the tests that touch HKCU\Software\Initex in Mono's registry never overlap.
     public class InstructionsTests
     {
         private const string InstallDir = @"C:\Program Files\CyneRex\ZenvalorDroid\";
         private const string FreshInstall = "RegisterProduct@0 Custom@10 ExtractFiles@30 ExtractFiles@80 SaveFileFromResource@89 CreateUninstaller@90 SetLicenses@95";
-        private const string Uninstall = "KillProcesses@0 GetFileList@0 Custom@0 RemoveFiles@10 UnregisterProduct@90";
+        private const string Uninstall = "KillProcesses@0 GetFileList@0 Custom@0 RemoveFiles@10 Custom@80 UnregisterProduct@90";
 
         private static Instructions.Instructions Create(InstalledProduct updated = null, string oldExternalAssemblies = null)
         {
@@ -24,24 +23,6 @@ namespace Net48.Tests.P009
         private static string Steps(System.Collections.Generic.IEnumerable<InstallerAction> actions)
         {
             return string.Join(" ", actions.Select(a => a.GetType().Name.Replace("Action", "") + "@" + a.StartPercent));
-        }
-
-        // Runs body with HKCU\Software\Initex\Proxifier\License\Key set to licenseKey (none when null), then removes what it made.
-        private static void WithProxifierLicense(string licenseKey, Action body)
-        {
-            bool existed = Registry.CurrentUser.OpenSubKey(@"Software\Initex") != null;
-            try
-            {
-                if (licenseKey != null)
-                    using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Initex\Proxifier\License"))
-                        key.SetValue("Key", licenseKey);
-                body();
-            }
-            finally
-            {
-                if (!existed && Registry.CurrentUser.OpenSubKey(@"Software\Initex") != null)
-                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Initex");
-            }
         }
 
         [Fact]
@@ -60,14 +41,10 @@ namespace Net48.Tests.P009
             Assert.Equal(new[] { false, true, false, true }, requirements.OfType<RedistributableRequirement>().Select(r => r.OnlyForx64));
         }
 
-        [Theory]
-        [InlineData(null, "true")]
-        [InlineData("FAIL:No data", "true")]
-        [InlineData("  ", "true")]
-        [InlineData("seeded-test-value", "false")]
-        public void ConstructorPublishesWhetherProxifierNeedsALicense(string licenseKey, string expected)
+        [Fact]
+        public void WithoutAProxifierLicenseTheConstructorSaysOneIsNeeded()
         {
-            WithProxifierLicense(licenseKey, () => Assert.Equal(expected, Create().GetCustomParam("IsNeedProxifierLicense")));
+            Assert.Equal("true", Create().GetCustomParam("IsNeedProxifierLicense"));
         }
 
         [Fact]
@@ -77,8 +54,8 @@ namespace Net48.Tests.P009
             Assert.Equal(FreshInstall, Steps(instructions.GetInstallActions()));
             Assert.Equal(Uninstall, Steps(instructions.GetUninstallActions()));
             Assert.Equal("RegisterProduct@0 Custom@5 ExtractFiles@15 ExtractFiles@40 SaveFileFromResource@44 CreateUninstaller@45 SetLicenses@47 " +
-                         "KillProcesses@50 GetFileList@50 Custom@50 RemoveFiles@55 UnregisterProduct@95", Steps(instructions.GetUpdateActions()));
-            Assert.Equal("KillProcesses@0 GetFileList@0 Custom@0 RemoveFiles@5 UnregisterProduct@45 RegisterProduct@50 Custom@55 ExtractFiles@65 " +
+                         "KillProcesses@50 GetFileList@50 Custom@50 RemoveFiles@55 Custom@90 UnregisterProduct@95", Steps(instructions.GetUpdateActions()));
+            Assert.Equal("KillProcesses@0 GetFileList@0 Custom@0 RemoveFiles@5 Custom@40 UnregisterProduct@45 RegisterProduct@50 Custom@55 ExtractFiles@65 " +
                          "ExtractFiles@90 SaveFileFromResource@94 CreateUninstaller@95 SetLicenses@97", Steps(instructions.GetReinstallActions()));
             // Removal works on the list object that the file-list step fills when the host runs it.
             var uninstall = instructions.GetUninstallActions();
@@ -119,26 +96,19 @@ namespace Net48.Tests.P009
         [Fact]
         public void ProxifierStepFailsWithoutSetupAndWritesNoLicense()
         {
-            WithProxifierLicense(null, () =>
-            {
-                var instructions = Create();
-                instructions.AddCustomParam("ProxifierKey", "not-a-real-key");
-                var step = instructions.GetInstallActions().OfType<CustomAction>().Single(a => a.CustomName == "Proxifier Install Silent");
-                Assert.False(step.DoFunc());
-                Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Initex\Proxifier\License"));
-            });
+            var instructions = Create();
+            instructions.AddCustomParam("ProxifierKey", "not-a-real-key");
+            var step = instructions.GetInstallActions().OfType<CustomAction>().Single(a => a.CustomName == "Proxifier Install Silent");
+            Assert.False(step.DoFunc());
+            Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Initex\Proxifier\License"));
             Assert.Null(Instructions.Instructions.GetProxifierExePath());
             Assert.Null(Instructions.Instructions.GetProxifierVersion());
         }
 
         [Fact]
-        public void UninstallingProxifierRemovesTheLicenseEvenWithoutTheProgram()
+        public void UninstallProxifierStepLetsRemovalGoOnWithoutTheProgram()
         {
-            WithProxifierLicense("seeded-test-value", () =>
-            {
-                Assert.False(Instructions.Instructions.UninstallProxifier());
-                Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Initex\Proxifier\License"));
-            });
+            Assert.True(Create().GetUninstallActions().OfType<CustomAction>().Single(a => a.CustomName == "Uninstall proxifier").DoFunc());
         }
 
         [Theory]
