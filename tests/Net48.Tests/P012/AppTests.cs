@@ -13,7 +13,6 @@ using Xunit;
 
 namespace Net48.Tests.P012
 {
-    // Hidden strings come back from the obfuscator-runtime stand-in as their ids: 320 " ", 3284 line end, 3292 "[", 3298 "]".
     public class KeyValueWriterTests
     {
         [Fact]

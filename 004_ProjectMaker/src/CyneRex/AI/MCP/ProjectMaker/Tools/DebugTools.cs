@@ -67,10 +67,8 @@ public class DebugTools
     public McpToolResponse DebugStep([Description(FromCursorDescription)] string? fromCursor = null)
     {
         // Parsed before Invoke, so the logged parameters show both the raw string and its meaning
-        // even when the call fails; a value that is no flag is refused in the same envelope.
-        bool? parsed;
-        try { parsed = ParseOptionalFlag(fromCursor); }
-        catch (ArgumentException ex) { return McpToolResponse.Fail(ex.Message); }
+        // even when the call fails.
+        bool? parsed = ParseOptionalFlag(fromCursor);
         return Invoke("DebugStep", () =>
         {
             // Wait only covers acceptance of the step; the cube itself runs later, which is why
@@ -96,9 +94,7 @@ public class DebugTools
     {
         // Same parsing as DebugStep: blank or absent becomes null, leaving the continue-from
         // choice to ProjectMaker.
-        bool? parsed;
-        try { parsed = ParseOptionalFlag(fromCursor); }
-        catch (ArgumentException ex) { return McpToolResponse.Fail(ex.Message); }
+        bool? parsed = ParseOptionalFlag(fromCursor);
         return Invoke("DebugRun", () =>
         {
             // Returns once the run is queued, not when it stops; the stop point has to be read
