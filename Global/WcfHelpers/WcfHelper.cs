@@ -124,7 +124,7 @@ namespace Global.WcfHelpers
 			}
 		}
 
-		/// <summary>A binding for the address's scheme (net.pipe, net.tcp or http), without security.</summary>
+		/// <summary>A binding for the address's scheme (net.pipe or net.tcp), without security.</summary>
 		private static Binding CreateBinding(Uri address, TimeSpan close, TimeSpan receive, TimeSpan send, int bufferSize, int maxConnections)
 		{
 			Binding binding;
@@ -143,10 +143,7 @@ namespace Global.WcfHelpers
 					binding = tcp;
 					break;
 				default:
-					var http = new BasicHttpBinding();
-					if (bufferSize > 0) { http.MaxReceivedMessageSize = bufferSize; http.MaxBufferSize = bufferSize; http.ReaderQuotas.MaxArrayLength = bufferSize; }
-					binding = http;
-					break;
+					throw new NotSupportedException("Scheme " + address.Scheme + " is not supported");
 			}
 			binding.CloseTimeout = close;
 			binding.ReceiveTimeout = receive;

@@ -11,12 +11,7 @@ namespace CyneRex.AI.Orchestrator.Infrastructure;
 public sealed class OrchestratorSessionCache
 {
     private readonly ConcurrentDictionary<string, (ChatHistory History, DateTimeOffset LastUsed)> _entries = new();
-    private readonly TimeSpan _idleTimeout;
-
-    public OrchestratorSessionCache(TimeSpan? idleTimeout = null)
-    {
-        _idleTimeout = idleTimeout ?? TimeSpan.FromHours(1);
-    }
+    private readonly TimeSpan _idleTimeout = TimeSpan.FromHours(1);
 
     /// <summary>The session's history, or null when there is none or it expired.</summary>
     public ChatHistory? Get(string sessionId)

@@ -16,8 +16,6 @@ namespace CyneRex.GlobalAiModules
         {
             public string Name;
             public IAIService Module;
-            public bool IsCustom;
-            public bool IsReadOnly;
         }
 
         public static AIModules Instance { get; } = new AIModules();
@@ -25,9 +23,9 @@ namespace CyneRex.GlobalAiModules
         private readonly ConcurrentDictionary<string, Entry> _modules = new ConcurrentDictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Adds or replaces the module of that name.</summary>
-        public void Add(string name, IAIService module, bool isCustom = false, bool isReadOnly = false)
+        public void Add(string name, IAIService module)
         {
-            _modules[name] = new Entry { Name = name, Module = module, IsCustom = isCustom, IsReadOnly = isReadOnly };
+            _modules[name] = new Entry { Name = name, Module = module };
         }
 
         /// <summary>Null for a null or unknown name.</summary>
@@ -41,14 +39,16 @@ namespace CyneRex.GlobalAiModules
             return _modules.Values.Select(e => e.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
+        /// <summary>False: the host adds no custom modules.</summary>
         public bool IsCustomModule(string name)
         {
-            return name != null && _modules.TryGetValue(name, out var entry) && entry.IsCustom;
+            return false;
         }
 
+        /// <summary>False: the host adds no module as read-only.</summary>
         public bool IsBuiltInReadOnlyModule(string name)
         {
-            return name != null && _modules.TryGetValue(name, out var entry) && !entry.IsCustom && entry.IsReadOnly;
+            return false;
         }
     }
 }
