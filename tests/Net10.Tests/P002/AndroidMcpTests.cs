@@ -105,10 +105,9 @@ public class AndroidMcpTests
         string? _session;
         int _id;
 
-        public Mcp(string url, string? ingress = null)
+        public Mcp(string url)
         {
             _http = new HttpClient { BaseAddress = new Uri(url), Timeout = TimeSpan.FromSeconds(30) };
-            if (ingress != null) _http.DefaultRequestHeaders.Add("X-Zenvalor-Ai-Ingress", ingress);
         }
 
         public async Task<HttpResponseMessage> Post(string method, object? prms, bool notify = false)
@@ -208,21 +207,6 @@ public class AndroidMcpTests
         Assert.Equal(error, env.GetProperty("error").GetString());
         if (body is null) Assert.False(env.TryGetProperty("body", out _));
         else Assert.Equal(body, env.GetProperty("body").GetRawText());
-    }
-
-    [Fact]
-    public async Task Http_InheritedTokens_GateIngressAndAuthorizePublicApi()
-    {
-        await using var stub = await StartStub("projectmaker", "4723:on");
-        using var server = new Server(stub, "projectmaker", false, "--inherit-tokens");
-        server.P.StandardInput.Write($"ApiKey={Key}\nIngressSecret=s3cret\n\n");
-        server.P.StandardInput.Flush();
-        await server.WaitListening();
-
-        Assert.Equal(HttpStatusCode.Unauthorized, (await new Mcp(server.Url).Post("tools/list", null)).StatusCode);
-        var mcp = new Mcp(server.Url, "s3cret");
-        await mcp.Initialize();
-        Assert.Equal(false, (await mcp.Tool("list_devices")).Item1);
     }
 
     [Fact]

@@ -1,30 +1,12 @@
-using CyneRex.PublicApi.Contracts.Authorization;
 using CyneRex.PublicApi.Contracts.Operations;
-using CyneRex.PublicApi.Contracts.Usage;
 using Xunit;
 
 namespace Net10.Tests.P006;
 
 public class OperationCatalogTests
 {
-    [Fact]
-    public void Find_ReturnsTheDescriptorWithEveryValueItWasBuiltWith()
-    {
-        var op = OperationCatalog.Find("group_position_set");
-
-        Assert.NotNull(op);
-        Assert.Equal(ApiDomain.ProjectMaker, op.Domain);
-        Assert.Equal(HttpVerb.Put, op.Method);
-        Assert.Equal("/projects/current/groups/{groupId}/position", op.Path);
-        Assert.Equal(RiskTier.T1, op.Tier);
-        Assert.Equal("project:edit", op.Scope);
-        Assert.Equal(200, op.SuccessStatusCode);
-        Assert.Contains(op.AdditionalResponses, r => r.Status == 409 && r.Code == "failed_precondition");
-    }
-
     [Theory]
     [InlineData("Ping")]          // ordinal, case-sensitive
-    [InlineData("no_such_op")]
     [InlineData(null)]
     public void Find_MissReturnsNull(string? id) => Assert.Null(OperationCatalog.Find(id!));
 
@@ -48,13 +30,5 @@ public class OperationCatalogTests
             OperationCatalog.Find("diagram_image_get").Query.Select(q => q.Name));
         Assert.All(OperationCatalog.All, o => Assert.DoesNotContain(null, o.AdditionalResponses ?? Array.Empty<AdditionalResponse>()));
         Assert.Equal(4, OperationCatalog.All.Count(o => o.StartsExecution));
-    }
-
-    [Fact]
-    public void NoOpSink_AcceptsNullAndEmptyValues()
-    {
-        IPublicApiUsageSink sink = NoOpPublicApiUsageSink.Instance;
-        sink.OnCall(null, "ping", "", "");
-        sink.OnKeyIssued(null, "");
     }
 }

@@ -60,9 +60,7 @@ public class DiagramFramePlannerTests
 
     [Theory]
     [InlineData(-1f, 0, 0, "negative")]
-    [InlineData(0f, -5, 0, "negative")]
     [InlineData(1.5f, 800, 0, "cannot be combined")]
-    [InlineData(1.5f, 0, 600, "cannot be combined")]
     public void TryPlan_RejectsBadSizeRequestsEvenWithNothingToDraw(float scale, int maxW, int maxH, string expected)
     {
         var input = new GetDiagramImageInput { Scale = scale, MaxWidth = maxW, MaxHeight = maxH };

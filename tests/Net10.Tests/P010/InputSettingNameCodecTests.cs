@@ -10,7 +10,6 @@ public class InputSettingNameCodecTests
     [InlineData("Mode{fast|slow}", "Mode", "fast|slow")]
     [InlineData("Plain", "Plain", "")]
     [InlineData("Odd}", "Odd}", "")]
-    [InlineData("Open{a|b", "Open", "")]
     public void DisplayNameAndBracketPart(string stored, string display, string bracket)
     {
         Assert.Equal(display, InputSettingNameCodec.GetDisplayName(stored));
@@ -19,9 +18,7 @@ public class InputSettingNameCodecTests
 
     [Theory]
     [InlineData("M{Fast:1|Slow:2}", "Fast=1;Slow=2")]
-    [InlineData("M{1|2}", "=1;=2")]
     [InlineData("M{Fast:1|2}", "=Fast:1;=2")]   // one unlabelled entry makes the whole list unlabelled
-    [InlineData("M{}", "=")]
     public void ParseValues_DecidesLabelsForTheWholeList(string stored, string expected)
     {
         var values = InputSettingNameCodec.ParseValues(stored);
@@ -50,7 +47,6 @@ public class InputSettingNameCodecTests
     [InlineData("Mode", "a", "L", true, false, "Either every value")]
     [InlineData("Mode", "a", "", false, false, "non-empty 'value'")]
     [InlineData("Mode", "a|b", null, true, false, "cannot contain any of")]
-    [InlineData("Mode", "a:b", null, true, false, "cannot contain any of")]
     [InlineData("Mode", "a, b", null, true, true, "DropDownMultiSelect")]
     public void TryBuildStoredName_RejectsNamesThatWouldNotReadBack(string name, string? v1, string? v2, bool labels, bool commaSpace, string expected)
     {

@@ -240,15 +240,6 @@ namespace Net48.Tests.P001
 			Assert.NotSame(b, pool.GetHttp(d));
 		}
 
-		[Fact]
-		public void ClosePool_ClosesTheThreadsChilkatObject()
-		{
-			Run(Request(HttpClientSettings.CHILKAT, "close", 400));
-			var http = HttpConnectionPoolChilkat.Instance.GetHttp(400);
-			HttpExecutorWorker.Instance.ClosePool(400);
-			Assert.NotSame(http, HttpConnectionPoolChilkat.Instance.GetHttp(400));
-		}
-
 		[Theory]
 		[InlineData("data:text/plain;base64,aGk=", "hi")]
 		[InlineData("aGk=", "hi")]

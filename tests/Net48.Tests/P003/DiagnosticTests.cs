@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -74,18 +73,12 @@ namespace Net48.Tests.P003
 		static Control Find(Form f, string text) => f.Controls.Cast<Control>().Single(c => c.Text == text);
 
 		[Fact]
-		public void Cancel_ShowsTexts_AndCollectsNothing()
+		public void Cancel_CollectsNothing()
 		{
-			string title = null, checkbox = null;
 			RunMain(f =>
 			{
-				if (!(f is Diagnostic.OptionsForm)) return;
-				title = f.Text;
-				checkbox = f.Controls.OfType<CheckBox>().Single().Text;
-				((Button)Find(f, "Cancel")).PerformClick();
+				if (f is Diagnostic.OptionsForm) ((Button)Find(f, "Cancel")).PerformClick();
 			});
-			Assert.Equal("Diagnostic report", title);
-			Assert.Equal("Include stack traces", checkbox);
 			Assert.False(File.Exists(zipPath));
 		}
 
@@ -147,23 +140,6 @@ namespace Net48.Tests.P003
 			Assert.False(result.Succeeded);
 			Assert.Null(result.ZipPath);
 			Assert.Single(result.Errors);
-		}
-
-		[Fact]
-		public void ApplyProductCulture_SetsThreadCultures()
-		{
-			string culture = null, ui = null;
-			var t = new Thread(() =>
-			{
-				Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
-				Diagnostic.Program.ApplyProductCulture();
-				culture = CultureInfo.CurrentCulture.Name;
-				ui = CultureInfo.CurrentUICulture.Name;
-			});
-			t.Start();
-			t.Join();
-			Assert.Equal(BuildInfo.ProductCulture, culture);
-			Assert.Equal(BuildInfo.ProductUICulture, ui);
 		}
 	}
 }

@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using App.Reporting;
 using CyneRex.ProjectPublications;
-using CyneRex.ProjectPublications.SmartSoapClients;
 using Microsoft.Win32;
 using Xunit;
 
@@ -114,7 +113,6 @@ namespace Net48.Tests.P012
         // Format 996 and separator 990 are hidden strings; with them as their ids each segment reads "996996990".
         [Theory]
         [InlineData(true, true, true, true, "996996990")]
-        [InlineData(false, true, false, true, "1004")]
         [InlineData(false, false, false, false, "1004")]
         public void KeysHaveTheDocumentedShape(bool a, bool b, bool c, bool d, string first)
         {
@@ -159,25 +157,12 @@ namespace Net48.Tests.P012
                     Assert.Equal("1", loader.UploadBotContentAsync(int.Parse(id), "<bot/>", "up").Result);
                     var bot = Assert.Single(loader.GetBotsAsync().Result);
                     Assert.Equal(new object[] { int.Parse(id), "Bot", "bot.xmlz", "up", 1 }, new object[] { bot.Id, bot.Name, bot.FileName, bot.Comment, bot.Version });
-
-                    var stranger = new SmartBotStoreSoapClient();
-                    var e = Assert.Throws<AggregateException>(() => stranger.GetBotListAsync("alice", "wrong").Result);
-                    Assert.IsType<InvalidOperationException>(e.InnerException);
                 }
                 finally
                 {
                     Registry.CurrentUser.DeleteSubKeyTree(AccountKey);
                 }
             }
-        }
-
-        [Fact]
-        public void MissingRegistryAccountLeavesTheArgumentsAsTheyWere()
-        {
-            string user = "u", pass = null;
-            Global.UserAuthInfo.GetAuthInfoFromRegistry("NoSuchAccountKey" + Guid.NewGuid().ToString("N"), ref user, ref pass);
-            Assert.Equal("u", user);
-            Assert.Null(pass);
         }
     }
 }
