@@ -110,7 +110,7 @@ namespace Net48.Tests.P012
 
     public class HardwareKeyTests
     {
-        // Format 996 and separator 990 are hidden strings; with them as their ids each segment reads "996996990".
+        // 996 and 990 are hidden strings; with them as their ids each segment reads "996996990".
         [Theory]
         [InlineData(true, true, true, true, "996996990")]
         [InlineData(false, false, false, false, "1004")]
