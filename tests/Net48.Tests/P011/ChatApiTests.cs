@@ -31,7 +31,10 @@ namespace Net48.Tests.P011
             var dll = Directory.GetFiles(Path.Combine(root.FullName, "004_ProjectMaker", "bin"), "CyneRex.AI.MCP.ProjectMaker.dll", SearchOption.AllDirectories).First();
             _mcpServer = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {McpUrl} --inherit-tokens")
                 { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false });
+            // Both logs are read and dropped, so a full pipe never blocks the server.
+            _mcpServer.OutputDataReceived += (s, e) => { };
             _mcpServer.ErrorDataReceived += (s, e) => { };
+            _mcpServer.BeginOutputReadLine();
             _mcpServer.BeginErrorReadLine();
             _mcpServer.StandardInput.Write("IngressSecret=" + Secret + "\n\n");
             _mcpServer.StandardInput.Flush();
