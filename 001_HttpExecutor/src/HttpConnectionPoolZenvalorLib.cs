@@ -477,13 +477,17 @@ namespace HttpExecutor
                 // 120 seconds, entries idle longer than 1,200,000,000 ticks are closed.
                 long timeoutTicks = DateTime.Now.Ticks - (long)threadtimeout * 10000000L;
                 // The values are copied before closing, so removals during the loop do not affect
-                // enumeration.
-                List<HttpConnectionObject> list = connections.Values.Where((HttpConnectionObject _connection) => !_connection.InUse && _connection.LastUsed < timeoutTicks).ToList();
-                foreach (HttpConnectionObject item in list)
+                // enumeration. The pool lock is held while idle entries are picked and closed, so
+                // GetHttp cannot hand one of them out in between.
+                lock (connectionLock)
                 {
-                    CloseAndRemoveConnection(item);
+                    List<HttpConnectionObject> list = connections.Values.Where((HttpConnectionObject _connection) => !_connection.InUse && _connection.LastUsed < timeoutTicks).ToList();
+                    foreach (HttpConnectionObject item in list)
+                    {
+                        CloseAndRemoveConnection(item);
+                    }
+                    list.Clear();
                 }
-                list.Clear();
             }
             catch (Exception exception)
             {
