@@ -35,10 +35,10 @@ namespace CyneRex.VsExt.VsTools
         {
             get
             {
-                // Parses the whole ProductLineVersion as an integer; a dotted value such as "16.0"
-                // fails TryParse and yields 0.
+                // Parses the part before the first dot as an integer, so "16.0" gives 16 and "2022"
+                // gives 2022; a missing or non-numeric value yields 0.
                 int productLineVersion = 0;
-                if (int.TryParse(ProductLineVersion, out productLineVersion)) 
+                if (int.TryParse(ProductLineVersion?.Split('.')[0], out productLineVersion)) 
                 {
                     return productLineVersion;
                 }

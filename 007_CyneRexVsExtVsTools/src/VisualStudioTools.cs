@@ -808,7 +808,7 @@ namespace CyneRex.VsExt.VsTools
 				Guid tlbGuid = Marshal.GetTypeLibGuidForAssembly(typeof(SZenvalorPosterVisualStudioExtensionService).Assembly);
 				// Registry keys for COM GUIDs use the braced, uppercase form.
 				var  guidStr = $"{tlbGuid:B}".ToUpperInvariant();
-				var  typeLibKey
+				using var  typeLibKey
 						= Registry.ClassesRoot.OpenSubKey("TypeLib\\" + guidStr, false);
 				if (typeLibKey == null)
 				{
@@ -817,7 +817,7 @@ namespace CyneRex.VsExt.VsTools
 				}
 
 				guidStr = $"{typeof(IZenvalorPosterVisualStudioExtensionService).GUID:B}".ToUpperInvariant();
-				var iServiceKey
+				using var iServiceKey
 						= Registry.ClassesRoot.OpenSubKey("Interface\\" + guidStr, false);
 				if (iServiceKey == null)
 				{
@@ -826,7 +826,7 @@ namespace CyneRex.VsExt.VsTools
 				}
 
 				guidStr = $"{typeof(SZenvalorPosterVisualStudioExtensionService).GUID:B}".ToUpperInvariant();
-				var sServiceKey
+				using var sServiceKey
 						= Registry.ClassesRoot.OpenSubKey("Interface\\" + guidStr, false);
 				if (sServiceKey == null)
 				{
@@ -951,7 +951,7 @@ namespace CyneRex.VsExt.VsTools
 			string devEnvPath = Path.Combine(vs.InstallationPath, @"Common7\IDE\devenv.exe");
 			// "D:\Git\MyLib\Scripts.Vs2019\Scripts.Vs2019.sln" /Build "Debug|Any CPU" /Project "Scripts.Vs2019"
 			string args = "\"" + solutionPath + "\"" + " /Build \"" + buildConfig + "\" /Project \"" + projectName + "\"";
-			var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(devEnvPath , args) {
+			using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(devEnvPath , args) {
 					UseShellExecute = false,
 					CreateNoWindow = true
 			});

@@ -108,6 +108,8 @@ namespace Net48.Tests.P007
                 new object[] { vs.MajorVersion, vs.ProductLine, vs.Sku, vs.IsVisualStudio, vs.DevEnvPath });
             vs.Product = "Microsoft.VisualStudio.Product.BuildTools";
             Assert.False(vs.IsVisualStudio);
+            vs.ProductLineVersion = "16.0";
+            Assert.Equal(16, vs.ProductLine);
         }
 
         [Fact]
