@@ -522,7 +522,7 @@ namespace Instructions
                         StandardOutputEncoding = System.Text.Encoding.GetEncoding("cp866"),
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
-                    var procProxifierSetup = new Process { StartInfo = procStartInfo };
+                    using var procProxifierSetup = new Process { StartInfo = procStartInfo };
 					
                     procProxifierSetup.Start();
                     string output = "";
@@ -709,7 +709,7 @@ namespace Instructions
                 FileVersionInfo fileVersion = FileVersionInfo.GetVersionInfo(path);
                 // Any failure, including a missing exe path, yields null. Callers treat null as
                 // the client not being installed.
-                return new Version(fileVersion.FileMajorPart, fileVersion.ProductMinorPart);
+                return new Version(fileVersion.FileMajorPart, fileVersion.FileMinorPart);
             }
             catch { }
             
