@@ -173,8 +173,8 @@ internal sealed partial class ColorKeyCodec
         return;
       }
       entry = (ConfigEntry)GetByKey(entries, key);
+      // Only the value changes; an existing entry keeps its comment.
       SetEntryValue(entry, value);
-      SetEntryDetail(entry, nodeValue);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
