@@ -426,9 +426,9 @@ A response that omits content from reasoning is INCOMPLETE OUTPUT — same sever
         "\n\n[orchestrator hint: {0} GetDomText calls in a row this turn without committing " +
         "any cube (no SetRecording and no AddAction yet). Reading more DOM won't write " +
         "anything to the project — interactions in the live browser don't survive the chat " +
-        "session. Pick a route NOW: (A) SetRecording(true) and drive Browser MCP — recording " +
-        "will capture cubes automatically, OR (B) call AddAction with the selectors you've " +
-        "already seen. If you genuinely cannot find what you need on this page, ASK THE USER " +
+        "session. Pick a route NOW: SetRecording(true) and drive Browser MCP — recording " +
+        "will capture the element cubes automatically (do NOT AddAction element cubes by hand: " +
+        "the engine rejects them). If you genuinely cannot find what you need on this page, ASK THE USER " +
         "— do not switch to a different site on your own.]";
     /// <summary>
     /// Key for the chat session id.

@@ -128,8 +128,11 @@ namespace CyneRex.AI.Orchestrator.Http
             }
             catch (Exception ex)
             {
-                await WriteAsync(resp, 500,
-                    new OrchestratorResponse { Success = false, ErrorMessage = ex.Message }, ct);
+                // A stream that has started (a client gone mid-stream) can no longer take a status
+                // and a body; it is only closed below.
+                if (!resp.SendChunked)
+                    await WriteAsync(resp, 500,
+                        new OrchestratorResponse { Success = false, ErrorMessage = ex.Message }, ct);
             }
             finally
             {

@@ -28,6 +28,10 @@ internal sealed class DiagramImageFilter(ILogger logger, int maxPerTurn) : IAuto
     internal const string StrippedPlaceholder =
         "omitted here; the picture will be attached to the conversation as the next message, you have not seen it yet";
 
+    /// <summary>What replaces the image once this turn's pictures are used up: nothing will be attached.</summary>
+    internal const string OverCapPlaceholder =
+        "omitted here; this turn's pictures are used up, so this one will not be attached and you have not seen it";
+
     private readonly ILogger _logger = logger;
     /// <summary>
     /// Clamped to at least 1, so a zero or negative setting still lets one render per turn reach
@@ -91,9 +95,10 @@ internal sealed class DiagramImageFilter(ILogger logger, int maxPerTurn) : IAuto
             : "image/png";
 
         var pending = GetOrCreatePending(context.Kernel);
-        // Beyond the cap the image is not queued, yet the result below is still stripped, so the
-        // model sees the placeholder but never gets this picture.
-        if (pending.Count >= _maxPerTurn)
+        // Beyond the cap the image is not queued; the result below is still stripped, with a
+        // placeholder that says the picture will not come.
+        var overCap = pending.Count >= _maxPerTurn;
+        if (overCap)
         {
             _logger.LogInformation("Session already holds {Count} diagram renders this turn; dropping this one from the image pass.", pending.Count);
         }
@@ -103,7 +108,7 @@ internal sealed class DiagramImageFilter(ILogger logger, int maxPerTurn) : IAuto
         }
 
         // Re-serialise minus the image, preserving property order so the model sees the same shape it saw before.
-        context.Result = new FunctionResult(context.Function, Restrip(doc.RootElement));
+        context.Result = new FunctionResult(context.Function, Restrip(doc.RootElement, overCap ? OverCapPlaceholder : StrippedPlaceholder));
         _logger.LogInformation("Lifted a {Bytes}-byte diagram render out of the tool result ({Chars} chars of base64 withheld from the model).",
             bytes.Length, base64.Length);
     }
@@ -112,7 +117,7 @@ internal sealed class DiagramImageFilter(ILogger logger, int maxPerTurn) : IAuto
     /// Writes a new JSON object in which only the top-level "body" object's imageBase64 value
     /// changes; every other property is copied over in its original order.
     /// </summary>
-    private static string Restrip(JsonElement root)
+    private static string Restrip(JsonElement root, string placeholder)
     {
         using var ms = new MemoryStream();
         using (var writer = new Utf8JsonWriter(ms))
@@ -128,7 +133,7 @@ internal sealed class DiagramImageFilter(ILogger logger, int maxPerTurn) : IAuto
                     {
                         if (bodyProp.NameEquals(ImageBase64Property))
                         {
-                            writer.WriteString(bodyProp.Name, StrippedPlaceholder);
+                            writer.WriteString(bodyProp.Name, placeholder);
                         }
                         else
                         {

@@ -108,6 +108,14 @@ internal class McpToolsLoader : IMcpToolsLoader
                         catch (Exception dispEx) { _logger.LogWarning(dispEx, "Error disposing skipped MCP client"); }
                     }
                 }
+                catch when (mcpClient is not null)
+                {
+                    // Caller cancellation after the connect: this client is not in the list yet, so
+                    // it is disposed here before the outer catch disposes the others.
+                    try { await mcpClient.DisposeAsync().ConfigureAwait(false); }
+                    catch (Exception dispEx) { _logger.LogWarning(dispEx, "Error disposing MCP client during cleanup"); }
+                    throw;
+                }
                 index++;
             }
             return clients;

@@ -107,14 +107,23 @@ public sealed class OrchestratorEventLog : IDisposable
 
         try
         {
-            // The factory may run twice under contention. A losing SessionWriter would leave its
-            // file handle open, but the FileShare.Read mode still allows other readers.
-            var writer = _writers.GetOrAdd(
-                sessionId,
-                sid => new SessionWriter(
-                    Path.Combine(_logDirectory, Sanitize(sid) + ".log"),
-                    _options.MaxFileSizeMB > 0 ? (long)_options.MaxFileSizeMB * 1024L * 1024L : 0L,
-                    Math.Max(0, _options.MaxFileCount)));
+            // The lookup runs under the lock that Dispose takes, so the factory runs once per
+            // session (a second open of the same file would fail) and no writer is added after
+            // Dispose has closed the others.
+            SessionWriter writer;
+            lock (_writers)
+            {
+                if (_disposed != 0)
+                {
+                    return;
+                }
+                writer = _writers.GetOrAdd(
+                    sessionId,
+                    sid => new SessionWriter(
+                        Path.Combine(_logDirectory, Sanitize(sid) + ".log"),
+                        _options.MaxFileSizeMB > 0 ? (long)_options.MaxFileSizeMB * 1024L * 1024L : 0L,
+                        Math.Max(0, _options.MaxFileCount)));
+            }
 
             writer.Write(FormatEvent(record));
         }
@@ -132,12 +141,15 @@ public sealed class OrchestratorEventLog : IDisposable
             return;
         }
 
-        foreach (var writer in _writers.Values)
+        lock (_writers)
         {
-            try { writer.Dispose(); }
-            catch { /* best-effort shutdown */ }
+            foreach (var writer in _writers.Values)
+            {
+                try { writer.Dispose(); }
+                catch { /* best-effort shutdown */ }
+            }
+            _writers.Clear();
         }
-        _writers.Clear();
     }
 
     // ------------------------------------------------------------------
