@@ -95,10 +95,15 @@ namespace CyneRex.AI.Chat.Api.Services
                 ChatFile chat;
                 if (File.Exists(path))
                 {
-                    // An unreadable or corrupt file is replaced by a fresh chat holding only this
-                    // turn, so earlier history in it is overwritten on write; CreatedAt stays at
-                    // its default.
-                    chat = TryReadFile(path) ?? new ChatFile { SessionId = sessionId };
+                    // A corrupt file is replaced by a fresh chat holding only this turn; CreatedAt
+                    // stays at its default. A file that cannot be read now (locked by another
+                    // process) is left as it is, and this turn is not saved.
+                    try { chat = TryReadFile(path, throwIfUnreadable: true) ?? new ChatFile { SessionId = sessionId }; }
+                    catch (IOException ex)
+                    {
+                        _logger.LogError(ex, "Cannot read chat file {Path} — turn not saved", path);
+                        return;
+                    }
                 }
                 else
                 {
@@ -246,7 +251,9 @@ namespace CyneRex.AI.Chat.Api.Services
             // Nothing is marked warm when there is no history, so a later call can still seed.
             if (existing.Count == 0) return null;
 
-            _warmedSessions[sessionId] = true;
+            // Only the caller that marks the session warm gets the seeds, so two parallel first
+            // requests do not both inject them.
+            if (!_warmedSessions.TryAdd(sessionId, true)) return null;
 
             // Last 20 pairs for seeding
             var recent = Math.Max(0, existing.Count - 20);
@@ -364,25 +371,24 @@ namespace CyneRex.AI.Chat.Api.Services
         }
 
         /// <summary>
-        /// Удаляет файл сессии с диска и очищает in-process кэши (_warmedSessions, _sessionLocks).
+        /// Удаляет файл сессии с диска и очищает in-process кэш _warmedSessions под локом сессии.
         /// Идемпотентен — отсутствующая сессия не бросает исключение.
         /// </summary>
         public void DeleteChat(string sessionId)
         {
             if (string.IsNullOrWhiteSpace(sessionId)) return;
             var path = FilePath(sessionId);
+            // The session's semaphore is held while the file goes, so a turn being written finishes
+            // first and cannot bring the deleted chat back; it stays in the map for later turns.
+            var gate = _sessionLocks.GetOrAdd(sessionId, _ => new SemaphoreSlim(1, 1));
+            gate.Wait();
             if (File.Exists(path))
             {
                 try { File.Delete(path); }
                 catch (Exception ex) { _logger.LogWarning(ex, "Failed to delete chat file {Path}", path); }
             }
             _warmedSessions.TryRemove(sessionId, out _);
-            // The semaphore is removed and disposed; a later AppendTurn for the same id creates a
-            // new one.
-            if (_sessionLocks.TryRemove(sessionId, out var gate))
-            {
-                gate.Dispose();
-            }
+            gate.Release();
             lock (_indexLock)
             {
                 _projectIndex?.Remove(sessionId);
@@ -472,14 +478,15 @@ namespace CyneRex.AI.Chat.Api.Services
         /// </summary>
         private string FilePath(string sessionId) => Path.Combine(_storeDir, Sanitize(sessionId) + ".json");
 
-        private ChatFile TryReadFile(string path)
+        private ChatFile TryReadFile(string path, bool throwIfUnreadable = false)
         {
             try
             {
                 var json = File.ReadAllText(path, Encoding.UTF8);
                 return JsonSerializer.Deserialize<ChatFile>(json, _readOptions);
             }
-            catch (Exception ex)
+            // With throwIfUnreadable a file that cannot be read (IOException) is left to the caller.
+            catch (Exception ex) when (!(throwIfUnreadable && ex is IOException))
             {
                 _logger.LogWarning(ex, "Failed to read chat file {Path}", path);
                 return null;

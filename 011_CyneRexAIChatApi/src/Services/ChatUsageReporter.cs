@@ -189,8 +189,10 @@ namespace CyneRex.AI.Chat.Api.Services
             try
             {
                 _timer?.Dispose();
-                // Timer is stopped first so no new drain starts; then waits up to 5 seconds for a
-                // last flush. If a drain is already running this one returns at once.
+                // Timer is stopped first so no new drain starts; a drain already running is waited
+                // for (up to 5 seconds), so the client is not disposed under it, then a last flush
+                // gets up to 5 seconds more.
+                SpinWait.SpinUntil(() => Volatile.Read(ref _draining) == 0, TimeSpan.FromSeconds(5));
                 FlushAsync().Wait(TimeSpan.FromSeconds(5));
             }
             catch

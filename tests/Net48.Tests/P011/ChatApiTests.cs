@@ -123,6 +123,12 @@ namespace Net48.Tests.P011
             Assert.Contains(chats.EnumerateArray(), c => c.GetProperty("sessionId").GetString() == session);
             var messages = (await Send(HttpMethod.Get, $"chats/{session}/messages")).Body;
             Assert.Equal("/assistant/chat hello", messages[0].GetProperty("assistantMessage").GetString());
+
+            // A turn that comes while the file cannot be read (held by another process) leaves the history as it was.
+            using (new FileStream(Path.Combine(_f.HistoryDir, session + ".json"), FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Post, "chat", Turn(session, "meanwhile"))).Status);
+            messages = (await Send(HttpMethod.Get, $"chats/{session}/messages")).Body;
+            Assert.Equal(new[] { "hello" }, messages.EnumerateArray().Select(m => m.GetProperty("userMessage").GetString()));
         }
 
         [Theory]
