@@ -290,15 +290,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
             if (!failed && isDomReadCall && consecutiveDomReads >= 5
                 && !HasUsedAnyCommitToolThisTurn(context.Kernel, statKey))
             {
-                var warning =
-                    $"\n\n[orchestrator hint: {consecutiveDomReads} GetDomText calls in a row this " +
-                    "turn without committing any cube (no SetRecording and no AddAction yet). " +
-                    "Reading more DOM won't write anything to the project — interactions in the live " +
-                    "browser don't survive the chat session. Pick a route NOW: " +
-                    "SetRecording(true) and drive Browser MCP — recording will capture the element cubes " +
-                    "automatically (do NOT AddAction element cubes by hand: the engine rejects " +
-                    "them). If you genuinely cannot find what you need on this page, ASK THE USER — do not " +
-                    "switch to a different site on your own.]";
+                var warning = string.Format(AIOrchestrator.DomTextLoopHintFormat, consecutiveDomReads);
                 // The hint is appended to the existing result text rather than replacing it, so
                 // the model still sees the page content.
                 var prev = context.Result?.ToString() ?? string.Empty;
