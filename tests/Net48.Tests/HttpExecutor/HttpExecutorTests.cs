@@ -19,7 +19,7 @@ using HttpExecutor;
 using HttpExecutor.Models.TlsClientModels;
 using Xunit;
 
-namespace Net48.Tests.P001
+namespace Net48.Tests
 {
 	/// <summary>Plays the main process: records what workers send.</summary>
 	[ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
@@ -127,10 +127,10 @@ namespace Net48.Tests.P001
 		}
 	}
 
-	[CollectionDefinition("P001")]
-	public class P001Collection : ICollectionFixture<WorkerFixture> { }
+	[CollectionDefinition("HttpExecutor")]
+	public class HttpExecutorCollection : ICollectionFixture<WorkerFixture> { }
 
-	[Collection("P001")]
+	[Collection("HttpExecutor")]
 	public class HttpExecutorTests
 	{
 		readonly WorkerFixture fx;
