@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Builder;
 using PublicApiStub;
 using Xunit;
 
-namespace Net10.Tests.P002;
+namespace Net10.Tests;
 
 /// <summary>
 /// The 002 Android MCP server started as its own process (HTTP or --stdio) against the PublicApi stand-in
@@ -36,13 +36,13 @@ public class AndroidMcpTests
         try { return ((IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
     }
 
-    /// <summary>The built server, 002_Android/bin/*/net10.0 of this work tree (it reads its own appsettings.json there).</summary>
+    /// <summary>The built server, CyneRex.AI.MCP.Android/bin/*/net10.0 of this work tree (it reads its own appsettings.json there).</summary>
     static string ServerDll([CallerFilePath] string source = "")
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent;
         dir ??= new DirectoryInfo(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", ".."));
-        return Directory.GetFiles(Path.Combine(dir.FullName, "002_Android", "bin"), "CyneRex.AI.MCP.Android.dll", SearchOption.AllDirectories)
+        return Directory.GetFiles(Path.Combine(dir.FullName, "CyneRex.AI.MCP.Android", "bin"), "CyneRex.AI.MCP.Android.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
     }
 
