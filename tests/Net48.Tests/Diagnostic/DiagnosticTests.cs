@@ -8,7 +8,7 @@ using Diagnostic.Bundle;
 using Global.Config;
 using Xunit;
 
-namespace Net48.Tests.P003
+namespace Net48.Tests
 {
 	public class DiagnosticTests : IDisposable
 	{
