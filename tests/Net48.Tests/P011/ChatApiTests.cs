@@ -28,7 +28,7 @@ namespace Net48.Tests.P011
         {
             var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(root.FullName, "Program.sln"))) root = root.Parent;
-            var dll = Directory.GetFiles(Path.Combine(root.FullName, "004_ProjectMaker", "bin"), "CyneRex.AI.MCP.ProjectMaker.dll", SearchOption.AllDirectories).First();
+            var dll = Directory.GetFiles(Path.Combine(root.FullName, "CyneRex.AI.MCP.ProjectMaker", "bin"), "CyneRex.AI.MCP.ProjectMaker.dll", SearchOption.AllDirectories).First();
             _mcpServer = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {McpUrl} --inherit-tokens")
                 { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false });
             // Both logs are read and dropped, so a full pipe never blocks the server.

@@ -1,7 +1,7 @@
 using CyneRex.AI.McpHosting;
 using Xunit;
 
-namespace Net10.Tests.P004;
+namespace Net10.Tests;
 
 public class McpHostingTests
 {
