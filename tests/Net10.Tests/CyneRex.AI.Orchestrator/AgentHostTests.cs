@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
 
-namespace Net10.Tests.P005;
+namespace Net10.Tests;
 
 /// <summary>The AgentHost's routes, run end to end against the LLM provider stand-in and an MCP server.</summary>
 public sealed class AgentHostTests : IClassFixture<AgentHostFixture>
