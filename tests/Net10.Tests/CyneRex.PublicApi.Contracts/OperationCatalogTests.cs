@@ -1,7 +1,7 @@
 using CyneRex.PublicApi.Contracts.Operations;
 using Xunit;
 
-namespace Net10.Tests.P006;
+namespace Net10.Tests;
 
 public class OperationCatalogTests
 {
