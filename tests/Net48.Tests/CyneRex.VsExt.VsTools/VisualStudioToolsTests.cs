@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using CyneRex.VsExt.VsTools;
 using Xunit;
 
-namespace Net48.Tests.P007
+namespace Net48.Tests
 {
     public class VisualStudioToolsTests : IDisposable
     {
