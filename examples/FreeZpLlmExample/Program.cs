@@ -1,4 +1,4 @@
-// Example for 008_part: FreeZpLlmHostClient against the key service at <serviceUrl> with the configured key <key>.
+// Example for CyneRex.FreeZpLlm: FreeZpLlmHostClient against the key service at <serviceUrl> with the configured key <key>.
 // Usage: FreeZpLlmExample.exe <serviceUrl> <key>
 using System;
 using System.Threading;

@@ -1,4 +1,4 @@
-// Stand-in for the FreeZpLlm key service used by 008_part's FreeZpLlmHostClient, on http://127.0.0.1:<port>/.
+// Stand-in for the FreeZpLlm key service used by CyneRex.FreeZpLlm's FreeZpLlmHostClient, on http://127.0.0.1:<port>/.
 // POST /ai/key with "Authorization: Bearer <configured key>" and body {"key": "<member id>"} answers {"key": "<token>"},
 // a three-part dotted token (base64url header.payload.HMAC) whose payload holds aiTtl (now + TTL, Unix seconds) and
 // the member id. GET /ai/quota with the same Bearer key answers the counters kept for that key. Only the keys given

@@ -13,7 +13,7 @@ using CyneRex.FreeZpLlm;
 using FreeZpLlmService;
 using Xunit;
 
-namespace Net48.Tests.P008
+namespace Net48.Tests
 {
     // The client keeps its key in process-wide statics and one cache file, so these tests run one after another.
     public class FreeZpLlmHostClientTests : IDisposable
