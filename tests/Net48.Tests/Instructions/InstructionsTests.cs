@@ -7,7 +7,7 @@ using InstInterface.Requirements;
 using Microsoft.Win32;
 using Xunit;
 
-namespace Net48.Tests.P009
+namespace Net48.Tests
 {
     public class InstructionsTests
     {
