@@ -2,7 +2,7 @@ using CyneRex.PublicApi.ProjectMaker.Dtos;
 using CyneRex.PublicApi.ProjectMaker.Rendering;
 using Xunit;
 
-namespace Net10.Tests.P010;
+namespace Net10.Tests;
 
 public class DiagramFramePlannerTests
 {
