@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 
-namespace Net48.Tests.P011
+namespace Net48.Tests
 {
     /// <summary>
     /// Loopback stand-in for the orchestrator's HTTP contract (POST {mode}/chat -> {reply,success},

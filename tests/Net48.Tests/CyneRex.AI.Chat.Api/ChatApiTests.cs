@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using Xunit;
 using ChatHost = CyneRex.AI.Chat.Host.Program;
 
-namespace Net48.Tests.P011
+namespace Net48.Tests
 {
     /// <summary>The chat API as the start program serves it (Web API on the OWIN stand-in), against a fake orchestrator.</summary>
     public sealed class ChatApiFixture : IDisposable
