@@ -1,4 +1,4 @@
-// Example for 012_App: writes an INI document, builds a section model, prints the machine keys, and with
+// Example for App: writes an INI document, builds a section model, prints the machine keys, and with
 // "bots <user> <password>" stores the account in the registry and lists/creates/uploads bots on the bot store
 // at BOTSTORE_URL; with "form <seconds>" shows ProgressForm for that long.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the bot store SOAP service (the service behind BotStoreServiceReference in 012_App). SOAP 1.1 on
+// Stand-in for the bot store SOAP service (the service behind BotStoreServiceReference in App). SOAP 1.1 on
 // http://127.0.0.1:<port>/BotStore.asmx: GetBotList, CreateBot, UploadBotContent, each with username/password.
 // Accounts come from the command line (--account=user:pass); bots are kept per account in memory.
 using System;

@@ -10,7 +10,7 @@ using CyneRex.ProjectPublications;
 using Microsoft.Win32;
 using Xunit;
 
-namespace Net48.Tests.P012
+namespace Net48.Tests
 {
     public class KeyValueWriterTests
     {
