@@ -161,11 +161,8 @@ namespace HttpExecutor
                 }
                 string proxyString = data.ProxyAddress + data.ProxyPort;
                 string text2 = GetConnectionKey(proxyString, data.TargetAddress, data.UserAgent, threadId, data.ProxyLogin, data.ProxyPassword);
-                object obj2 = connectionLock;
-                bool flag = false;
-                try
+                lock (connectionLock)
                 {
-                    Monitor.Enter(obj2, ref flag);
                     if (connections.TryGetValue(text2, out var value))
                     {
                         if (!value.InUse)
@@ -182,13 +179,6 @@ namespace HttpExecutor
                             value.SetInUse(inUse: true);
                             return value;
                         }
-                    }
-                }
-                finally
-                {
-                    if (flag)
-                    {
-                        Monitor.Exit(obj2);
                     }
                 }
                 // Reached when the keyed connection exists but is already in use, or the pool
@@ -212,11 +202,8 @@ namespace HttpExecutor
 
         private bool TryAddConnectionChecked(HttpConnectionObject connection)
         {
-            object obj = connectionLock;
-            bool flag = false;
-            try
+            lock (connectionLock)
             {
-                Monitor.Enter(obj, ref flag);
                 // The size check is repeated under the same lock that adds, so concurrent callers
                 // cannot both pass it; for example with size 250 and 250 entries, 250 - 250 + 1 =
                 // 1 idle entry is evicted before the add.
@@ -246,13 +233,6 @@ namespace HttpExecutor
                 // GUID-keyed path instead of returning this object, which is left undisposed.
                 return connections.TryAdd(connection.ConnectionKey, connection);
             }
-            finally
-            {
-                if (flag)
-                {
-                    Monitor.Exit(obj);
-                }
-            }
         }
 
         public void ReturnHttp(HttpConnectionObject httpConnectionObject, ParseData data)
@@ -270,24 +250,14 @@ namespace HttpExecutor
                     return;
                 }
                 string connectionKey = httpConnectionObject.ConnectionKey;
-                object obj = connectionLock;
-                bool flag = false;
-                try
+                lock (connectionLock)
                 {
-                    Monitor.Enter(obj, ref flag);
                     // Only an object still held by the pool is marked idle; one already evicted or
                     // removed as broken is left as is and not disposed here.
                     if (connections.TryGetValue(connectionKey, out _))
                     {
                         httpConnectionObject.SetInUse(inUse: false);
                         httpConnectionObject.SetLastUsed(DateTime.Now.Ticks);
-                    }
-                }
-                finally
-                {
-                    if (flag)
-                    {
-                        Monitor.Exit(obj);
                     }
                 }
             }
@@ -314,41 +284,21 @@ namespace HttpExecutor
                 string connectionKey = httpConnectionObject.ConnectionKey;
                 if (!string.IsNullOrEmpty(connectionKey))
                 {
-                    object obj = connectionLock;
-                    bool flag = false;
-                    try
+                    lock (connectionLock)
                     {
-                        Monitor.Enter(obj, ref flag);
                         // The key is dropped from the pool without disposing the client; the
                         // caller keeps ownership of the broken object.
                         connections.TryRemove(connectionKey, out var _);
                     }
-                    finally
-                    {
-                        if (flag)
-                        {
-                            Monitor.Exit(obj);
-                        }
-                    }
                     int threadId = httpConnectionObject.ThreadId;
                     if (threadConnections.TryGetValue(threadId, out var value))
                     {
-                        List<string> list = value;
-                        bool flag2 = false;
-                        try
+                        lock (value)
                         {
                             // The per-thread key list is a plain List, so every access is guarded
                             // by locking on the list itself, as GetConnectionKey and
                             // CloseAndRemoveConnection also do.
-                            Monitor.Enter(list, ref flag2);
                             value.Remove(connectionKey);
-                        }
-                        finally
-                        {
-                            if (flag2)
-                            {
-                                Monitor.Exit(list);
-                            }
                         }
                     }
                 }
