@@ -77,9 +77,9 @@ namespace HttpExecutor
 
         private static readonly Lazy<HttpConnectionPoolZenvalorLib> _instance = new Lazy<HttpConnectionPoolZenvalorLib>(() => new HttpConnectionPoolZenvalorLib());
 
-        private bool isthreadsEnabled;
+        private bool isReuseEnabled;
 
-        private int threadtimeout;
+        private int idleTimeoutSeconds;
 
         private int size;
 
@@ -155,7 +155,7 @@ namespace HttpExecutor
             try
             {
                 int threadId = data.ThreadId;
-                if (!isthreadsEnabled)
+                if (!isReuseEnabled)
                 {
                     return CreateNewHttpConnection(data, string.Empty);
                 }
@@ -241,7 +241,7 @@ namespace HttpExecutor
             {
                 // The thread id is read but not used on this path.
                 _ = data.ThreadId;
-                if (!isthreadsEnabled)
+                if (!isReuseEnabled)
                 {
                     // With reuse off every client is one-off, so returning it means disposing it
                     // and its handler.
@@ -403,7 +403,7 @@ namespace HttpExecutor
                 // Settings are reread every tick, so changes to reuse, timeout and limit apply
                 // without a restart.
                 LoadSettings();
-                if (!isthreadsEnabled)
+                if (!isReuseEnabled)
                 {
                     return;
                 }
@@ -425,7 +425,7 @@ namespace HttpExecutor
             {
                 // DateTime ticks are 100 ns, so one second is 10,000,000 ticks; with the default
                 // 120 seconds, entries idle longer than 1,200,000,000 ticks are closed.
-                long timeoutTicks = DateTime.Now.Ticks - (long)threadtimeout * 10000000L;
+                long timeoutTicks = DateTime.Now.Ticks - (long)idleTimeoutSeconds * 10000000L;
                 // The values are copied before closing, so removals during the loop do not affect
                 // enumeration. The pool lock is held while idle entries are picked and closed, so
                 // GetHttp cannot hand one of them out in between.
@@ -466,8 +466,8 @@ namespace HttpExecutor
 
         private void LoadSettings()
         {
-            isthreadsEnabled = GlobalSettings.Settings.ReadSetting<bool>("http", "connection", "enable_reuse", true, false);
-            threadtimeout = GlobalSettings.Settings.ReadSetting<int>("http", "connection", "timeout_seconds", 120, false);
+            isReuseEnabled = GlobalSettings.Settings.ReadSetting<bool>("http", "connection", "enable_reuse", true, false);
+            idleTimeoutSeconds = GlobalSettings.Settings.ReadSetting<int>("http", "connection", "timeout_seconds", 120, false);
             int num = GlobalSettings.Settings.ReadSetting<int>("http", "connection", "limit", 2000, false);
             // The limit is never below 250, so a configured 0 or small value still gives 250 and
             // eviction always runs once the pool reaches that size.
