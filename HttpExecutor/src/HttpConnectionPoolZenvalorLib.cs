@@ -399,7 +399,7 @@ namespace HttpExecutor
             {
                 // The timer is stopped while cleanup runs so a slow pass cannot overlap the next
                 // tick; finally always restarts it at 30 seconds.
-                timer.Change(-1, -1);
+                timer.Change(Timeout.Infinite, Timeout.Infinite);
                 // Settings are reread every tick, so changes to reuse, timeout and limit apply
                 // without a restart.
                 LoadSettings();
@@ -425,7 +425,7 @@ namespace HttpExecutor
             {
                 // DateTime ticks are 100 ns, so one second is 10,000,000 ticks; with the default
                 // 120 seconds, entries idle longer than 1,200,000,000 ticks are closed.
-                long timeoutTicks = DateTime.Now.Ticks - (long)idleTimeoutSeconds * 10000000L;
+                long timeoutTicks = DateTime.Now.Ticks - idleTimeoutSeconds * TimeSpan.TicksPerSecond;
                 // The values are copied before closing, so removals during the loop do not affect
                 // enumeration. The pool lock is held while idle entries are picked and closed, so
                 // GetHttp cannot hand one of them out in between.
