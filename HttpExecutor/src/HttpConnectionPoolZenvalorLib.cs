@@ -111,12 +111,12 @@ namespace HttpExecutor
                 {
                     case ProxyProtocolV4.HTTP:
                         {
-                            HttpProxyClient httpProxyClient2 = new HttpProxyClient(data.ProxyAddress, data.ProxyPort);
-                            httpProxyClient2.Username = data.ProxyLogin;
-                            httpProxyClient2.Password = data.ProxyPassword;
-                            httpProxyClient2.ConnectTimeout = data.Timeout;
-                            httpProxyClient2.ReadWriteTimeout = data.Timeout;
-                            proxyClient = httpProxyClient2;
+                            HttpProxyClient httpProxyClient = new HttpProxyClient(data.ProxyAddress, data.ProxyPort);
+                            httpProxyClient.Username = data.ProxyLogin;
+                            httpProxyClient.Password = data.ProxyPassword;
+                            httpProxyClient.ConnectTimeout = data.Timeout;
+                            httpProxyClient.ReadWriteTimeout = data.Timeout;
+                            proxyClient = httpProxyClient;
                             break;
                         }
                     case ProxyProtocolV4.SOCKS4:
@@ -160,10 +160,10 @@ namespace HttpExecutor
                     return CreateNewHttpConnection(data, string.Empty);
                 }
                 string proxyString = data.ProxyAddress + data.ProxyPort;
-                string text2 = GetConnectionKey(proxyString, data.TargetAddress, data.UserAgent, threadId, data.ProxyLogin, data.ProxyPassword);
+                string connectionKey = GetConnectionKey(proxyString, data.TargetAddress, data.UserAgent, threadId, data.ProxyLogin, data.ProxyPassword);
                 lock (connectionLock)
                 {
-                    if (connections.TryGetValue(text2, out var value))
+                    if (connections.TryGetValue(connectionKey, out var value))
                     {
                         if (!value.InUse)
                         {
@@ -173,7 +173,7 @@ namespace HttpExecutor
                     }
                     else
                     {
-                        value = CreateNewHttpConnection(data, text2);
+                        value = CreateNewHttpConnection(data, connectionKey);
                         if (TryAddConnectionChecked(value))
                         {
                             value.SetInUse(inUse: true);
@@ -185,10 +185,10 @@ namespace HttpExecutor
                 // refused it; a random GUID key keeps this extra client from colliding with the
                 // shared one, and it still goes into the pool, so it can be reused only through
                 // its own object and is later evicted by idleness or the size limit.
-                HttpConnectionObject value2 = CreateNewHttpConnection(data, Guid.NewGuid().ToString());
-                TryAddConnectionChecked(value2);
-                value2.SetInUse(inUse: true);
-                return value2;
+                HttpConnectionObject extraConnection = CreateNewHttpConnection(data, Guid.NewGuid().ToString());
+                TryAddConnectionChecked(extraConnection);
+                extraConnection.SetInUse(inUse: true);
+                return extraConnection;
             }
             catch (Exception exception)
             {
@@ -211,13 +211,13 @@ namespace HttpExecutor
                 {
                     try
                     {
-                        int num = connections.Count - size + 1;
+                        int evictCount = connections.Count - size + 1;
                         // Only idle entries are candidates, oldest LastUsed first; if every entry
                         // is in use nothing is evicted and the pool grows past size.
                         KeyValuePair<string, HttpConnectionObject>[] array = (from kvp in (from kvp in connections
                                                                                            where !kvp.Value.InUse
                                                                                            orderby kvp.Value.LastUsed
-                                                                                           select kvp).Take(num)
+                                                                                           select kvp).Take(evictCount)
                                                                               select kvp).ToArray();
                         foreach (KeyValuePair<string, HttpConnectionObject> keyValuePair in array)
                         {
@@ -325,12 +325,12 @@ namespace HttpExecutor
                 {
                     // In-use connections of the thread are also disposed here, since only the key
                     // decides removal.
-                    if (connections.TryRemove(item, out var value2))
+                    if (connections.TryRemove(item, out var connection))
                     {
                         try
                         {
-                            value2.HttpClient?.Dispose();
-                            value2.ProxyHandler?.Dispose();
+                            connection.HttpClient?.Dispose();
+                            connection.ProxyHandler?.Dispose();
                         }
                         catch (Exception exception)
                         {
@@ -379,18 +379,18 @@ namespace HttpExecutor
             }
             // Parts are joined without separators, so different inputs can in principle yield the
             // same key.
-            string text = threadId + proxyString + targetAddress + userAgent + proxyLogin + proxyPassword;
+            string key = threadId + proxyString + targetAddress + userAgent + proxyLogin + proxyPassword;
             // The key is recorded for the thread here, before any connection exists, so the thread
             // list may name keys that never reach the pool.
-            List<string> orAdd = threadConnections.GetOrAdd(threadId, new List<string>());
-            lock (orAdd)
+            List<string> threadKeys = threadConnections.GetOrAdd(threadId, new List<string>());
+            lock (threadKeys)
             {
-                if (!orAdd.Contains(text))
+                if (!threadKeys.Contains(key))
                 {
-                    orAdd.Add(text);
+                    threadKeys.Add(key);
                 }
             }
-            return text;
+            return key;
         }
 
         private void CloseIdleConnections(object state)
@@ -468,10 +468,10 @@ namespace HttpExecutor
         {
             isReuseEnabled = GlobalSettings.Settings.ReadSetting<bool>("http", "connection", "enable_reuse", true, false);
             idleTimeoutSeconds = GlobalSettings.Settings.ReadSetting<int>("http", "connection", "timeout_seconds", 120, false);
-            int num = GlobalSettings.Settings.ReadSetting<int>("http", "connection", "limit", 2000, false);
+            int limit = GlobalSettings.Settings.ReadSetting<int>("http", "connection", "limit", 2000, false);
             // The limit is never below 250, so a configured 0 or small value still gives 250 and
             // eviction always runs once the pool reaches that size.
-            size = Math.Max(num, 250);
+            size = Math.Max(limit, 250);
         }
     }
 }
