@@ -49,10 +49,10 @@ namespace HttpExecutor
         /// </summary>
         long currentTaskCount;
         /// <summary>
-        /// Despite the name this counts accepted tasks and never goes down: after more than 100000
+        /// Counts accepted tasks and never goes down: after more than 100000
         /// the worker reports itself as loaded and exits once it is idle.
         /// </summary>
-        long lastTaskTime;
+        long acceptedTaskCount;
         uint ourId;
 
         public HttpExecutorWorker()
@@ -159,7 +159,7 @@ namespace HttpExecutor
                         Process.GetCurrentProcess().Kill();
                     }
 
-                    if ((Interlocked.Read(ref lastTaskTime) > 100000) && Interlocked.Read(ref currentTaskCount) == 0)
+                    if ((Interlocked.Read(ref acceptedTaskCount) > 100000) && Interlocked.Read(ref currentTaskCount) == 0)
                     {
                         Process.GetCurrentProcess().Kill();
                     }
@@ -183,7 +183,7 @@ namespace HttpExecutor
         /// <summary>
         /// Returns the worker id and whether its task limit has been passed.
         /// </summary>
-        public (uint, bool) GetStatus() => (ourId, Interlocked.Read(ref lastTaskTime) > 100000); // проверка о загруженности 
+        public (uint, bool) GetStatus() => (ourId, Interlocked.Read(ref acceptedTaskCount) > 100000); // проверка о загруженности 
 
         /// <summary>
         /// Returns at once with the worker id; the request runs in the background and the result
@@ -192,7 +192,7 @@ namespace HttpExecutor
         public uint DownloadDirectly(ParseData data, Guid guid, bool needThread = false, bool needDoEvents = false, Func<bool> checkFunc = null, bool useLegacyMultipartHandler = true)
         {
             Interlocked.Increment(ref currentTaskCount);
-            Interlocked.Increment(ref lastTaskTime);
+            Interlocked.Increment(ref acceptedTaskCount);
 
             Task.Run(() =>
             {
