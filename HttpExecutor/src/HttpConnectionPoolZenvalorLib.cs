@@ -214,12 +214,11 @@ namespace HttpExecutor
                         int evictCount = connections.Count - size + 1;
                         // Only idle entries are candidates, oldest LastUsed first; if every entry
                         // is in use nothing is evicted and the pool grows past size.
-                        KeyValuePair<string, HttpConnectionObject>[] array = (from kvp in (from kvp in connections
-                                                                                           where !kvp.Value.InUse
-                                                                                           orderby kvp.Value.LastUsed
-                                                                                           select kvp).Take(evictCount)
-                                                                              select kvp).ToArray();
-                        foreach (KeyValuePair<string, HttpConnectionObject> keyValuePair in array)
+                        KeyValuePair<string, HttpConnectionObject>[] oldestIdle = (from kvp in connections
+                                                                                   where !kvp.Value.InUse
+                                                                                   orderby kvp.Value.LastUsed
+                                                                                   select kvp).Take(evictCount).ToArray();
+                        foreach (KeyValuePair<string, HttpConnectionObject> keyValuePair in oldestIdle)
                         {
                             CloseAndRemoveConnection(keyValuePair.Value);
                         }
