@@ -8,7 +8,7 @@ namespace Diagnostic
 	/// <summary>The options asked from the user before collecting.</summary>
 	internal sealed class OptionsForm : Form
 	{
-		private readonly CheckBox sourceDirectoriesCheckbox;
+		private readonly CheckBox stackTracesCheckbox;
 
 		public OptionsForm()
 		{
@@ -27,7 +27,7 @@ namespace Diagnostic
 			};
 			// Unchecked by default, so stack traces stay out of the archive unless the user opts
 			// in.
-			sourceDirectoriesCheckbox = new CheckBox
+			stackTracesCheckbox = new CheckBox
 			{
 				AutoSize = false,
 				Location = new Point(12, 66),
@@ -51,7 +51,7 @@ namespace Diagnostic
 				Location = new Point(363, 112),
 				Size = new Size(85, 27),
 			};
-			this.Controls.AddRange(new Control[] { description, sourceDirectoriesCheckbox, ok, cancel });
+			this.Controls.AddRange(new Control[] { description, stackTracesCheckbox, ok, cancel });
 			// Enter triggers Collect and Escape triggers Cancel; each button's DialogResult closes
 			// the dialog.
 			AcceptButton = ok;
@@ -63,7 +63,7 @@ namespace Diagnostic
 		/// </summary>
 		public bool IncludeStackTraces
 		{
-			get { return sourceDirectoriesCheckbox.Checked; }
+			get { return stackTracesCheckbox.Checked; }
 		}
 	}
 }
