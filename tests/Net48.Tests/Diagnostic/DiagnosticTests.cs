@@ -12,7 +12,7 @@ namespace Net48.Tests
 {
 	public class DiagnosticTests : IDisposable
 	{
-		readonly string data = Path.Combine(Path.GetTempPath(), "p003-" + Guid.NewGuid().ToString("N"));
+		readonly string data = Path.Combine(Path.GetTempPath(), "diagnostic-" + Guid.NewGuid().ToString("N"));
 		readonly string zipPath = Path.Combine(Application.StartupPath, "report.zip");
 
 		public DiagnosticTests()
