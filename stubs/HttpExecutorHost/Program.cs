@@ -43,9 +43,9 @@ namespace HttpExecutorHost
 				host.Open();
 				var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HttpExecutor.exe");
 				var mono = Type.GetType("Mono.Runtime") != null;
-				var args2 = Process.GetCurrentProcess().Id + " " + address + " 1";
-				var worker = Process.Start(mono ? "mono" : exe, mono ? "\"" + exe + "\" " + args2 : args2);
-				Console.WriteLine("Started worker " + worker.Id + ": " + args2);
+				var workerArgs = Process.GetCurrentProcess().Id + " " + address + " 1";
+				var worker = Process.Start(mono ? "mono" : exe, mono ? "\"" + exe + "\" " + workerArgs : workerArgs);
+				Console.WriteLine("Started worker " + worker.Id + ": " + workerArgs);
 				if (!instance.Connected.Wait(TimeSpan.FromSeconds(30)))
 				{
 					Console.WriteLine("The worker did not connect back");
