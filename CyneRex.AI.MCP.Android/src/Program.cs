@@ -20,7 +20,7 @@ using ModelContextProtocol.AspNetCore;
 
 /// <summary>
 /// Entry point for the Android device MCP server; it serves either one stdio session or an HTTP
-/// endpoint, and both paths register the same tool catalog through WithProjectMakerMcp.
+/// endpoint, and both paths register the same tool catalog through WithAndroidMcp.
 /// </summary>
 internal class Program
 {
@@ -34,7 +34,7 @@ internal class Program
             // against the built provider with the Target read from its configuration.
             await StdioMcpHost.RunAsync(
                 args,
-                (b, session) => WithProjectMakerMcp(b, session.HostProvisionedKey)
+                (b, session) => WithAndroidMcp(b, session.HostProvisionedKey)
                     .WithStreamServerTransport(session.Input, session.Output),
                 services => ValidateAsync(services, ReadTarget(services.GetRequiredService<IConfiguration>())));
             // Returning here keeps the stdio session from also building and starting the HTTP host
@@ -71,7 +71,7 @@ internal class Program
         var inherited = InheritedTokenReader.ReadAll(Console.OpenStandardInput(), args);
 
         // HTTP transport for a direct launch; the stdio branch above wires the stream transport.
-        _ = WithProjectMakerMcp(builder, inherited.ApiKey).WithHttpTransport();
+        _ = WithAndroidMcp(builder, inherited.ApiKey).WithHttpTransport();
 
         // Services are resolvable only after Build, and the Target check below needs the PublicApi
         // client.
@@ -117,7 +117,7 @@ internal class Program
     /// API resolved from <c>Android:BaseUrl</c>. Shared by the HTTP host and the stdio loop so
     /// both serve the same tool catalog.
     /// </summary>
-    internal static IMcpServerBuilder WithProjectMakerMcp(IHostApplicationBuilder builder, string? hostKey)
+    internal static IMcpServerBuilder WithAndroidMcp(IHostApplicationBuilder builder, string? hostKey)
     {
         // A missing Android section yields defaults, so BaseUrl is never null here.
         var options = builder.Configuration.GetSection("Android").Get<AndroidOptions>()
@@ -258,7 +258,7 @@ internal class Program
     /// "zennoposter" means "projectmaker".</summary>
     internal static string ReadTarget(IConfiguration configuration)
     {
-        // This matches the normalisation in WithProjectMakerMcp, so both sides fall back to
+        // This matches the normalisation in WithAndroidMcp, so both sides fall back to
         // "projectmaker" the same way.
         var value = configuration["Android:Target"];
         return !string.IsNullOrWhiteSpace(value) && value.Trim().ToLowerInvariant() == "zennoposter"
