@@ -52,13 +52,13 @@ internal class Program
         // ASPNETCORE_URLS must WIN over this process's appsettings.json Urls: it names the exact
         // endpoint the connecting end points at. Re-adding argv afterwards keeps an explicit
         // --urls on top.
-        var portOverride = Environment.GetEnvironmentVariable("ASPNETCORE_URLS");
+        var urlsOverride = Environment.GetEnvironmentVariable("ASPNETCORE_URLS");
         // Without the variable the Urls from appsettings.json and argv apply in their usual order.
-        if (!string.IsNullOrWhiteSpace(portOverride))
+        if (!string.IsNullOrWhiteSpace(urlsOverride))
         {
             builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
             {
-                [WebHostDefaults.ServerUrlsKey] = portOverride
+                [WebHostDefaults.ServerUrlsKey] = urlsOverride
             });
             // An in-memory source added later outranks argv, so argv is re-added to stay on top
             // again.
