@@ -182,9 +182,9 @@ internal class Program
         });
 
         // Instance first: the device metadata the other two tools act on.
-        server = McpServerBuilderExtensions.WithTools<InstanceTools>(server);
-        server = McpServerBuilderExtensions.WithTools<AppiumTools>(server);
-        server = McpServerBuilderExtensions.WithTools<AppTools>(server);
+        server = server.WithTools<InstanceTools>();
+        server = server.WithTools<AppiumTools>();
+        server = server.WithTools<AppTools>();
         return server;
     }
 
