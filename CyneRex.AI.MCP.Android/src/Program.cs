@@ -120,7 +120,7 @@ internal class Program
     internal static IMcpServerBuilder WithAndroidMcp(IHostApplicationBuilder builder, string? hostKey)
     {
         // A missing Android section yields defaults, so BaseUrl is never null here.
-        var options = builder.Configuration.GetSection("Android").Get<AndroidOptions>()
+        var options = builder.Configuration.GetSection(AndroidOptions.SectionName).Get<AndroidOptions>()
                       ?? new AndroidOptions();
         // A key handed down by the host wins over the configured one, even when the configured one
         // is set.
