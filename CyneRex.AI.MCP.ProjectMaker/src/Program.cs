@@ -27,9 +27,7 @@ internal class Program
             await StdioMcpHost.RunAsync(
                 args,
                 (hostBuilder, session) => ConfigureServer(hostBuilder, hostKey: session.HostProvisionedKey)
-                    .WithStreamServerTransport(session.Input, session.Output),
-                null,
-                default);
+                    .WithStreamServerTransport(session.Input, session.Output));
             // Returning here keeps the stdio run from falling through into the HTTP host and
             // reading stdin a second time.
             return;
