@@ -71,7 +71,7 @@ internal class Program
                 context.Connection.RemoteIpAddress,
                 context.Request.Host.Host,
                 inherited.IngressSecret,
-                (string?)context.Request.Headers["X-Zenvalor-Ai-Ingress"]);
+                context.Request.Headers["X-Zenvalor-Ai-Ingress"]);
 
             // A request can be let through and still carry a warning, so the log names the outcome
             // separately from the reason.
