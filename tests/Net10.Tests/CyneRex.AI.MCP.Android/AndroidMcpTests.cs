@@ -12,12 +12,12 @@ using Xunit;
 namespace Net10.Tests;
 
 /// <summary>
-/// The 002 Android MCP server started as its own process (HTTP or --stdio) against the PublicApi stand-in
+/// The Android MCP server started as its own process (HTTP or --stdio) against the PublicApi stand-in
 /// started in-process; both on free loopback ports.
 /// </summary>
 public class AndroidMcpTests
 {
-    const string Key = "k-002";
+    const string Key = "k-android";
 
     static async Task<WebApplication> StartStub(string host, params string[] devices)
     {
