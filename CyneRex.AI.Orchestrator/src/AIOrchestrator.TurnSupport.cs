@@ -13,7 +13,6 @@ using CyneRex.AI.Orchestrator.Configuration;
 using CyneRex.AI.Orchestrator.Infrastructure;
 using CyneRex.AI.Orchestrator.Infrastructure.Interfaces;
 using CyneRex.AI.Orchestrator.Models;
-using CyneRex.AI.Orchestrator.Plugins.Web;
 using OrchestratorProviderOptions = CyneRex.AI.Orchestrator.Configuration.ProviderOptions;
 
 namespace CyneRex.AI.Orchestrator;

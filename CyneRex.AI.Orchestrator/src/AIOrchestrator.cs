@@ -11,7 +11,6 @@ using Microsoft.SemanticKernel.Connectors.OpenAI;
 using CyneRex.AI.Orchestrator.Configuration;
 using CyneRex.AI.Orchestrator.Infrastructure;
 using CyneRex.AI.Orchestrator.Infrastructure.Interfaces;
-using CyneRex.AI.Orchestrator.Pipeline;
 
 namespace CyneRex.AI.Orchestrator;
 

@@ -4,7 +4,6 @@ using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 using CyneRex.AI.Abstracts;
 using CyneRex.AI.McpHosting;
-using CyneRex.AI.Orchestrator.Http.Models;
 using CyneRex.AI.Orchestrator;
 
 namespace CyneRex.AI.Orchestrator.Http;
