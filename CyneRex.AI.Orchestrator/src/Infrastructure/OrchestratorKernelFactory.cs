@@ -90,7 +90,7 @@ public class OrchestratorKernelFactory : IKernelFactory
         kernel.AutoFunctionInvocationFilters.Add(new InstanceBindingFilter(_logger));
         kernel.AutoFunctionInvocationFilters.Add(new DiagramImageFilter(_logger, _maxDiagramImagesPerTurn));
         kernel.AutoFunctionInvocationFilters.Add(new ToolInvocationLoggingFilter(_logger, progressHolder, _eventLog));
-        kernel.AutoFunctionInvocationFilters.Add(new IterationLimitFilter(64, _logger));
+        kernel.AutoFunctionInvocationFilters.Add(new IterationLimitFilter(AIOrchestrator.MaxAutoInvocationAttempts, _logger));
         if (apiKeyHolder is not null)
         {
             // Added only when there is a rotating key, because the filter works on that holder.
@@ -170,7 +170,7 @@ public class OrchestratorKernelFactory : IKernelFactory
                     modelId, token,
                     IsStandardOpenAi(serverEndpoint) ? null : NormalizeCustomEndpoint(serverEndpoint),
                     kernelHolder,
-                    64,
+                    AIOrchestrator.MaxAutoInvocationAttempts,
                     null,
                     _eventLog,
                     httpClient ?? _effectiveHttpClient));

@@ -287,7 +287,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
             context.Kernel.Data["AIOrchestrator.ConsecutiveDomText"] = consecutiveDomReads;
             // The hint fires on the 5th read and on every read after it until a commit tool
             // appears or the streak breaks.
-            if (!failed && isDomReadCall && consecutiveDomReads >= 5
+            if (!failed && isDomReadCall && consecutiveDomReads >= AIOrchestrator.ConsecutiveDomTextHintThreshold
                 && !HasUsedAnyCommitToolThisTurn(context.Kernel, statKey))
             {
                 var warning = string.Format(AIOrchestrator.DomTextLoopHintFormat, consecutiveDomReads);
