@@ -49,7 +49,7 @@ internal sealed class InstanceBindingFilter(ILogger logger) : IAutoFunctionInvoc
         rejectedId = null;
 
         // A missing, non-int or non-positive binding means the session has no browser to pin to.
-        if (!kernel.Data.TryGetValue("AIOrchestrator.InstanceId", out var value) || value is not int bound || bound <= 0)
+        if (!kernel.Data.TryGetValue(AIOrchestrator.InstanceIdDataKey, out var value) || value is not int bound || bound <= 0)
         {
             return false;
         }
@@ -94,13 +94,13 @@ internal sealed class InstanceBindingFilter(ILogger logger) : IAutoFunctionInvoc
         // A held id of 0 means no browser, so the binding is cleared rather than kept.
         if (currentlyHeld.Value > 0)
         {
-            context.Kernel.Data["AIOrchestrator.InstanceId"] = currentlyHeld.Value;
+            context.Kernel.Data[AIOrchestrator.InstanceIdDataKey] = currentlyHeld.Value;
             _logger.LogInformation("Session rebound to browser instance {Port} after StartBrowser.", currentlyHeld.Value);
         }
         else
         {
             // The session holds no browser: a stale pin on a dead instance must not survive it.
-            context.Kernel.Data.Remove("AIOrchestrator.InstanceId");
+            context.Kernel.Data.Remove(AIOrchestrator.InstanceIdDataKey);
             _logger.LogInformation("Session has no browser after StartBrowser — instance binding cleared.");
         }
     }

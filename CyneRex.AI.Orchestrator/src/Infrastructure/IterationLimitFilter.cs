@@ -34,7 +34,7 @@ internal sealed class IterationLimitFilter : IAutoFunctionInvocationFilter
         await next(context).ConfigureAwait(false);
 
         // Per-run override, else configured value.
-        var limit = context.Kernel.Data.TryGetValue("AIOrchestrator.MaxSteps", out var stored) && stored is int configured && configured > 0
+        var limit = context.Kernel.Data.TryGetValue(AIOrchestrator.MaxStepsDataKey, out var stored) && stored is int configured && configured > 0
             ? configured
             : _maxIterations;
 
@@ -46,12 +46,12 @@ internal sealed class IterationLimitFilter : IAutoFunctionInvocationFilter
                 limit, context.Function.PluginName, context.Function.Name);
 
             // The wording may be overridden via KernelData.
-            var fallback = context.Kernel.Data.TryGetValue("AIOrchestrator.IterationCapFallbackReply", out var override_) && override_ is string custom && !string.IsNullOrEmpty(custom)
+            var fallback = context.Kernel.Data.TryGetValue(AIOrchestrator.IterationCapFallbackReplyDataKey, out var override_) && override_ is string custom && !string.IsNullOrEmpty(custom)
                 ? custom
-                : "Я выполнил часть работы, но достиг лимита автоматических шагов в одном ответе. Если задача ещё не закончена — напиши «продолжай»; тогда я сначала вызову GetProjectStructure, GetCursor и (если шла запись) GetRecording, чтобы понять, что уже сделано, и продолжу с того места, не дублируя кубики.";
+                : AIOrchestrator.IterationCapFallbackReplyRu;
             context.Result = new FunctionResult(context.Function, fallback);
             // Lets the caller tell a capped reply apart from a normal final answer.
-            context.Kernel.Data["AIOrchestrator.IterationCapHit"] = true;
+            context.Kernel.Data[AIOrchestrator.IterationCapHitDataKey] = true;
             // Stops the loop, so the substituted text becomes what the model answers from.
             context.Terminate = true;
         }

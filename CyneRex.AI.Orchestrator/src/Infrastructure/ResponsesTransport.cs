@@ -71,7 +71,7 @@ internal static class ResponsesTransport
         Kernel? kernel = kernelHolder.Kernel;
         IList<IAutoFunctionInvocationFilter>? filters = kernel?.AutoFunctionInvocationFilters;
         // The session id is stored in the kernel's Data.
-        string sessionId = kernel is not null && kernel.Data.TryGetValue("AIOrchestrator.SessionId", out object? sid) && sid is string s ? s : "unknown";
+        string sessionId = kernel is not null && kernel.Data.TryGetValue(AIOrchestrator.SessionIdDataKey, out object? sid) && sid is string s ? s : "unknown";
         // An unbound holder or a kernel without filters falls back to invoking the tool directly.
         if (kernel is null || filters is null || filters.Count == 0)
         {

@@ -148,7 +148,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
 
         // Publish the current step so GetProjectInfo can expose it to the model,
         // letting it pace multi-cube workflows across the step budget.
-        context.Kernel.Data["AIOrchestrator.CurrentStep"] = stepNumber;
+        context.Kernel.Data[AIOrchestrator.CurrentStepDataKey] = stepNumber;
 
         var progress = _progressHolder.Current;
         // Computed before the call so the start event describes the arguments as the model sent
@@ -258,7 +258,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
         finally
         {
             // Record statistics in Kernel.Data (thread-safe via lock on the dict)
-            if (context.Kernel.Data.TryGetValue("AIOrchestrator.ToolCallStats", out var statsObj)
+            if (context.Kernel.Data.TryGetValue(AIOrchestrator.ToolCallStatsDataKey, out var statsObj)
                 && statsObj is Dictionary<string, (int, int)> stats)
             {
                 // The stats dictionary is shared through Kernel.Data and may be touched by
@@ -284,7 +284,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
             var consecutiveDomReads = isDomReadCall && !failed
                 ? GetConsecutiveDomText(context.Kernel) + 1
                 : 0;
-            context.Kernel.Data["AIOrchestrator.ConsecutiveDomText"] = consecutiveDomReads;
+            context.Kernel.Data[AIOrchestrator.ConsecutiveDomTextDataKey] = consecutiveDomReads;
             // The hint fires on the 5th read and on every read after it until a commit tool
             // appears or the streak breaks.
             if (!failed && isDomReadCall && consecutiveDomReads >= AIOrchestrator.ConsecutiveDomTextHintThreshold
@@ -304,7 +304,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
             // Skipped silently if no eventLog or sessionId not yet on Kernel.Data
             // (e.g. nested agent invocations triggered before SessionId is set).
             if (_eventLog is not null
-                && context.Kernel.Data.TryGetValue("AIOrchestrator.SessionId", out var sidObj)
+                && context.Kernel.Data.TryGetValue(AIOrchestrator.SessionIdDataKey, out var sidObj)
                 && sidObj is string sid
                 && !string.IsNullOrEmpty(sid))
             {
@@ -326,7 +326,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
     }
 
     private static int? ResolveMaxSteps(Kernel kernel) =>
-        kernel.Data.TryGetValue("AIOrchestrator.MaxSteps", out var raw) && raw is int maxSteps && maxSteps > 0
+        kernel.Data.TryGetValue(AIOrchestrator.MaxStepsDataKey, out var raw) && raw is int maxSteps && maxSteps > 0
             ? maxSteps
             : null;
 
@@ -347,7 +347,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
     /// </summary>
     private static bool HasUsedAnyCommitToolThisTurn(Kernel kernel, string currentStatKey)
     {
-        if (!kernel.Data.TryGetValue("AIOrchestrator.ToolCallStats", out var raw)
+        if (!kernel.Data.TryGetValue(AIOrchestrator.ToolCallStatsDataKey, out var raw)
             || raw is not Dictionary<string, (int, int)> stats)
             return false;
 
@@ -374,7 +374,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
     }
 
     private static int GetConsecutiveDomText(Kernel kernel)
-        => kernel.Data.TryGetValue("AIOrchestrator.ConsecutiveDomText", out var raw) && raw is int count
+        => kernel.Data.TryGetValue(AIOrchestrator.ConsecutiveDomTextDataKey, out var raw) && raw is int count
             ? count
             : 0;
 
