@@ -44,7 +44,7 @@ public partial class AIOrchestrator
         if (AdaptiveParameterFallback.IsToolsOnChatCompletionsRefusal(body))
         {
             return new ProviderCapabilityException(
-                "model_tools_unsupported",
+                OrchestratorErrorCodes.ModelToolsUnsupported,
                 $"Model '{modelId}' does not support tools in this mode. Pick a different model or turn tools off.",
                 ex);
         }
@@ -54,7 +54,7 @@ public partial class AIOrchestrator
         if (AdaptiveParameterFallback.TryGetInvalidParameter(body, out var param))
         {
             return new ProviderCapabilityException(
-                "model_rejects_parameter",
+                OrchestratorErrorCodes.ModelRejectsParameter,
                 $"Model '{modelId}' rejected the request parameter '{param}'. " +
                 "Pick a different model.",
                 ex);

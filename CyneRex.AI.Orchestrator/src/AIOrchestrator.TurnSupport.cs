@@ -143,8 +143,8 @@ public partial class AIOrchestrator
         // of them possibly SUCCESS, before the forced FAILURE.
         var body = StripVerdictLine(partialReply);
         return string.IsNullOrWhiteSpace(body)
-            ? notice + "\nRESULT: FAILURE"
-            : notice + "\n\n" + body + "\nRESULT: FAILURE";
+            ? notice + "\n" + VerdictFailure
+            : notice + "\n\n" + body + "\n" + VerdictFailure;
     }
 
     /// <summary>
