@@ -130,7 +130,6 @@ public partial class AIOrchestrator
                 // RetryBaseDelayMs. With a 500 ms base, retries wait 500, 1000 and 2000 ms, and
                 // MaxRetries of 3 allows at most four calls in total.
                 attempt++;
-                var status = ex.StatusCode;
                 var delay = TimeSpan.FromMilliseconds(
                     _provider.RetryBaseDelayMs * Math.Pow(2, attempt - 1));
 
@@ -146,7 +145,7 @@ public partial class AIOrchestrator
 
                 _logger.LogWarning(
                     "Transient provider failure {Status} on attempt {Attempt}/{Max}; retrying in {Delay:N1}s.",
-                    (int?)status, attempt, _provider.MaxRetries, delay.TotalSeconds);
+                    (int?)ex.StatusCode, attempt, _provider.MaxRetries, delay.TotalSeconds);
                 // Cancelling ct during the wait throws out of the loop instead of making another
                 // attempt.
                 await Task.Delay(delay, ct).ConfigureAwait(false);
