@@ -62,9 +62,9 @@ internal sealed class DiagramImageFilter(ILogger logger, int maxPerTurn) : IAuto
 
     private void Extract(AutoFunctionInvocationContext context)
     {
-        // A null or non-FunctionResult result turns into null here and ends the work below without
+        // A null result turns into null here and ends the work below without
         // error.
-        var raw = (context.Result as FunctionResult)?.ToString();
+        var raw = context.Result?.ToString();
         if (string.IsNullOrEmpty(raw))
         {
             return;
