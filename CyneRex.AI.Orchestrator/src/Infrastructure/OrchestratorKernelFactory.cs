@@ -156,7 +156,7 @@ public class OrchestratorKernelFactory : IKernelFactory
 
         // The shared client is used whenever the caller supplies none, and on the standard OpenAI
         // and Gemini paths always.
-        var _effectiveHttpClient = ProviderRequestInspector.SharedClient(_eventLog);
+        var sharedHttpClient = ProviderRequestInspector.SharedClient(_eventLog);
 
         // standard OpenAI without native tool-calling support (reasoning
         // models) gets tools over the /v1/responses backend; every other
@@ -173,16 +173,16 @@ public class OrchestratorKernelFactory : IKernelFactory
                     AIOrchestrator.MaxAutoInvocationAttempts,
                     null,
                     _eventLog,
-                    httpClient ?? _effectiveHttpClient));
+                    httpClient ?? sharedHttpClient));
         }
         else if (IsStandardOpenAi(serverEndpoint))
         {
-            builder.AddOpenAIChatCompletion(modelId, token, httpClient: _effectiveHttpClient);
+            builder.AddOpenAIChatCompletion(modelId, token, httpClient: sharedHttpClient);
         }
         else if (IsGeminiApi(serverEndpoint))
         {
             // Gemini's OpenAI-compatible endpoint
-            builder.AddOpenAIChatCompletion(modelId, new Uri("https://generativelanguage.googleapis.com/v1beta/openai/"), token, httpClient: _effectiveHttpClient);
+            builder.AddOpenAIChatCompletion(modelId, new Uri("https://generativelanguage.googleapis.com/v1beta/openai/"), token, httpClient: sharedHttpClient);
         }
         else if (httpClient is not null)
         {
@@ -191,7 +191,7 @@ public class OrchestratorKernelFactory : IKernelFactory
         }
         else
         {
-            builder.AddOpenAIChatCompletion(modelId, NormalizeCustomEndpoint(serverEndpoint), token, httpClient: _effectiveHttpClient);
+            builder.AddOpenAIChatCompletion(modelId, NormalizeCustomEndpoint(serverEndpoint), token, httpClient: sharedHttpClient);
         }
         return builder.Build();
     }
