@@ -125,7 +125,7 @@ public sealed class LlmProviderStandIn : IAsyncDisposable
             text = call is null ? AnswerFromUser(user) : null;
         }
 
-        var id0 = "chatcmpl-" + Guid.NewGuid().ToString("N")[..12];
+        var completionId = "chatcmpl-" + Guid.NewGuid().ToString("N")[..12];
         var created = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var callId = "call_" + Guid.NewGuid().ToString("N")[..12];
         var finish = call is null ? "stop" : "tool_calls";
@@ -142,7 +142,7 @@ public sealed class LlmProviderStandIn : IAsyncDisposable
                 });
             await ctx.Response.WriteAsJsonAsync(new JsonObject
             {
-                ["id"] = id0, ["object"] = "chat.completion", ["created"] = created, ["model"] = model,
+                ["id"] = completionId, ["object"] = "chat.completion", ["created"] = created, ["model"] = model,
                 ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["message"] = message, ["finish_reason"] = finish }),
                 ["usage"] = usage,
             });
@@ -152,7 +152,7 @@ public sealed class LlmProviderStandIn : IAsyncDisposable
         StartSse(ctx);
         JsonObject Chunk(JsonObject delta, string? finishReason) => new()
         {
-            ["id"] = id0, ["object"] = "chat.completion.chunk", ["created"] = created, ["model"] = model,
+            ["id"] = completionId, ["object"] = "chat.completion.chunk", ["created"] = created, ["model"] = model,
             ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["delta"] = delta, ["finish_reason"] = finishReason }),
         };
         await SendAsync(ctx, null, Chunk(new JsonObject { ["role"] = "assistant", ["content"] = "" }, null));
@@ -177,7 +177,7 @@ public sealed class LlmProviderStandIn : IAsyncDisposable
         if (req["stream_options"]?["include_usage"]?.GetValue<bool>() == true)
             await SendAsync(ctx, null, new JsonObject
             {
-                ["id"] = id0, ["object"] = "chat.completion.chunk", ["created"] = created, ["model"] = model,
+                ["id"] = completionId, ["object"] = "chat.completion.chunk", ["created"] = created, ["model"] = model,
                 ["choices"] = new JsonArray(), ["usage"] = usage,
             });
         await ctx.Response.WriteAsync("data: [DONE]\n\n");
