@@ -1,5 +1,5 @@
 // Stand-in for an OpenAI-compatible LLM provider (the /v1 API of api.openai.com and compatible
-// servers) that the AI orchestrator (005) calls. No model runs here: every answer is computed from
+// servers) that the AI orchestrator calls. No model runs here: every answer is computed from
 // the request. When tools are offered and the last user message names one, it calls that tool with
 // arguments taken from "name=value" pairs of the message; after a tool result it answers with text
 // built from that result; otherwise it answers from the user's text.
