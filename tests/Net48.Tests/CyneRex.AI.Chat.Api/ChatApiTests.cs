@@ -19,11 +19,11 @@ namespace Net48.Tests
     {
         public const string Secret = "s3cret";
         public FakeOrchestrator Orchestrator { get; } = new FakeOrchestrator();
-        public string HistoryDir { get; } = Path.Combine(Path.GetTempPath(), "p011-" + Guid.NewGuid().ToString("N"));
+        public string HistoryDir { get; } = Path.Combine(Path.GetTempPath(), "chat-api-" + Guid.NewGuid().ToString("N"));
         public string McpUrl { get; } = $"http://127.0.0.1:{FakeOrchestrator.FreePort()}/";
         private readonly Process _mcpServer;
 
-        /// <summary>Starts the built 004 MCP server on McpUrl with the ingress secret handed down, as a host launches it.</summary>
+        /// <summary>Starts the built ProjectMaker MCP server on McpUrl with the ingress secret handed down, as a host launches it.</summary>
         public ChatApiFixture()
         {
             var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
