@@ -15,7 +15,7 @@ using CyneRex.FreeZpLlm.Backend;
 public sealed class FreeZpLlmHostClient : IFreeZpLlmHost
 {
     private readonly Func<CancellationToken, Task<string>> resolveKeyAsync;   // ключ из настроек
-    private readonly Func<string> readMemberUuidAsync;      // для /ai/key fingerprint-биндинга
+    private readonly Func<string> readMemberUuid;      // для /ai/key fingerprint-биндинга
     private readonly string serviceUrl;
 
     // Свой HttpClient с Timeout 6 MIN и один запрос ключа одновременно.
@@ -34,11 +34,11 @@ public sealed class FreeZpLlmHostClient : IFreeZpLlmHost
 
     public FreeZpLlmHostClient(Func<CancellationToken, Task<string>> resolveKeyAsync,
                                string serviceUrl = null,
-                               Func<string> readMemberUuidAsync = null)
+                               Func<string> readMemberUuid = null)
     {
         if (resolveKeyAsync == null) throw new ArgumentNullException(nameof(resolveKeyAsync));
         this.resolveKeyAsync = resolveKeyAsync;
-        this.readMemberUuidAsync = readMemberUuidAsync;
+        this.readMemberUuid = readMemberUuid;
         this.serviceUrl = (string.IsNullOrWhiteSpace(serviceUrl)
             ? StringDecoder.GetString(-1937639992)
             : serviceUrl).TrimEnd('/');
@@ -48,7 +48,7 @@ public sealed class FreeZpLlmHostClient : IFreeZpLlmHost
     {
         try
         {
-            var m = (readMemberUuidAsync == null) ? null : readMemberUuidAsync();
+            var m = (readMemberUuid == null) ? null : readMemberUuid();
             if (!string.IsNullOrWhiteSpace(m)) return m;
         }
         catch { /* ignore */ }
