@@ -23,7 +23,7 @@ public sealed class FreeZpLlmHostClient : IFreeZpLlmHost
     /// <summary>
     /// Shared across all instances, so only one key registration runs per process at a time.
     /// </summary>
-    private static readonly SemaphoreSlim freezpQuotaSemaphore = new SemaphoreSlim(1, 1);
+    private static readonly SemaphoreSlim freezpKeySemaphore = new SemaphoreSlim(1, 1);
 
     private static readonly string freezpKeyCachePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -63,7 +63,7 @@ public sealed class FreeZpLlmHostClient : IFreeZpLlmHost
         var key = SelectRaw(false);
         if (!NeedsNewKey(requestedKey, key)) return key;
 
-        await freezpQuotaSemaphore.WaitAsync(ct).ConfigureAwait(false);
+        await freezpKeySemaphore.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             // Checked again after taking the semaphore, rereading the shared file, because another
@@ -81,7 +81,7 @@ public sealed class FreeZpLlmHostClient : IFreeZpLlmHost
             var issued = await RegisterKeyAsync(configKey, ct).ConfigureAwait(false);
             return string.IsNullOrWhiteSpace(issued) ? fallback : issued;
         }
-        finally { freezpQuotaSemaphore.Release(); }
+        finally { freezpKeySemaphore.Release(); }
     }
 
     public async Task<FreeZpLlmQuotaInfo> GetQuotaAsync(FreeZpLlmPlan plan, CancellationToken ct)
