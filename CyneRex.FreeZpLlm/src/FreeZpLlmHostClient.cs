@@ -60,7 +60,7 @@ public sealed class FreeZpLlmHostClient : IFreeZpLlmHost
 
     public async Task<string> GetAiKeyAsync(string requestedKey, CancellationToken ct)
     {
-        var key = SelectRaw(false);
+        var key = ReadCachedKey(false);
         if (!NeedsNewKey(requestedKey, key)) return key;
 
         await freezpKeySemaphore.WaitAsync(ct).ConfigureAwait(false);
@@ -69,7 +69,7 @@ public sealed class FreeZpLlmHostClient : IFreeZpLlmHost
             // Checked again after taking the semaphore, rereading the shared file, because another
             // thread or process may have renewed the key while this one waited. Without it, every
             // waiter would register its own key.
-            key = SelectRaw(true);
+            key = ReadCachedKey(true);
             if (!NeedsNewKey(requestedKey, key)) return key;
 
             // When the caller only wanted a fresh key, the old one is still returned if renewal
@@ -202,7 +202,7 @@ public sealed class FreeZpLlmHostClient : IFreeZpLlmHost
         switch (t.Length % 4) { case 2: t += "=="; break; case 3: t += "="; break; }
         return Convert.FromBase64String(t);
     }
-    private static string SelectRaw(bool reload)
+    private static string ReadCachedKey(bool reload)
     {
         string memov = freezpInMemoryKeyCache;
         if (!reload && memov != null) return memov;
