@@ -204,8 +204,8 @@ public sealed class FreeZpLlmHostClient : IFreeZpLlmHost
     }
     private static string ReadCachedKey(bool reload)
     {
-        string memov = freezpInMemoryKeyCache;
-        if (!reload && memov != null) return memov;
+        string cached = freezpInMemoryKeyCache;
+        if (!reload && cached != null) return cached;
         // A missing or unreadable cache file stores an empty string, not null. Later calls without
         // reload return "" from memory instead of touching the file, and "" always counts as
         // expiring.
