@@ -118,7 +118,7 @@ namespace Net48.Tests
         {
             var uninstall = Create().GetUninstallActions();
             if (installDirKnown)
-                uninstall.OfType<GetFileListAction>().Single().InstallDir = Path.Combine(Path.GetTempPath(), "p009-" + Guid.NewGuid().ToString("N"));
+                uninstall.OfType<GetFileListAction>().Single().InstallDir = Path.Combine(Path.GetTempPath(), "Instructions-" + Guid.NewGuid().ToString("N"));
             Assert.True(uninstall.OfType<CustomAction>().Single(a => a.CustomName == "Kill Roslyn Processes").DoFunc());
         }
     }
