@@ -129,7 +129,7 @@ internal sealed partial class ColorKeyCodec
 
     public void Remove(object key)
     {
-      int index = yOE6FxDDhG(key);
+      int index = IndexOfKey(key);
       if (index < 0)
       {
         return;
@@ -172,7 +172,7 @@ internal sealed partial class ColorKeyCodec
       return new Enumerator(entries);
     }
 
-    private int yOE6FxDDhG(object key)
+    private int IndexOfKey(object key)
     {
       for (int i = 0; i < entries.Count; i++)
       {
@@ -184,27 +184,27 @@ internal sealed partial class ColorKeyCodec
       return -1;
     }
 
-    internal static int RIv7Ftea8q233diyAlA(object list)
+    internal static int ListCount(object list)
     {
       return ((ArrayList)list).Count;
     }
 
-    internal static object nFGMeEe3lREl9xg6S2V(object list, int index)
+    internal static object ListItemAt(object list, int index)
     {
       return ((ArrayList)list)[index];
     }
 
-    internal static void RHV0baehLFIa8p5yJg8(object list, int index, object value)
+    internal static void SetListItem(object list, int index, object value)
     {
       ((ArrayList)list)[index] = value;
     }
 
-    internal static void eyMIEtezjCF6CdIUoNF(object table, object key, object value)
+    internal static void SetTableItem(object table, object key, object value)
     {
       ((Hashtable)table)[key] = value;
     }
 
-    internal static bool jjvOS9UGBKXbcsurc5B(object table, object key)
+    internal static bool TableContainsKey(object table, object key)
     {
       return ((Hashtable)table).Contains(key);
     }

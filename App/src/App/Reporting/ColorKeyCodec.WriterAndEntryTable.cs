@@ -422,7 +422,7 @@ namespace App.Reporting
 				get
 				{
 					// The count is taken from the ordered list, not from the hashtable.
-					return RIv7Ftea8q233diyAlA(this.entries);
+					return ListCount(this.entries);
 				}
 			}
 
@@ -459,7 +459,7 @@ namespace App.Reporting
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			public object GetEntry(int index)
 			{
-				return ((DictionaryEntry)nFGMeEe3lREl9xg6S2V(this.entries, index)).Value;
+				return ((DictionaryEntry)ListItemAt(this.entries, index)).Value;
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
@@ -471,12 +471,12 @@ namespace App.Reporting
 				{
 					throw new ArgumentOutOfRangeException(StringResources.Resolver.BVbCN2uCM(3416));
 				}
-				DictionaryEntry entry = (DictionaryEntry)nFGMeEe3lREl9xg6S2V(this.entries, index);
+				DictionaryEntry entry = (DictionaryEntry)ListItemAt(this.entries, index);
 				object key = entry.Key;
 				// The key is kept and only the value is replaced in both stores, so the entry
 				// stays at its position.
-				RHV0baehLFIa8p5yJg8(this.entries, index, new DictionaryEntry(key, value));
-				eyMIEtezjCF6CdIUoNF(this.table, key, value);
+				SetListItem(this.entries, index, new DictionaryEntry(key, value));
+				SetTableItem(this.table, key, value);
 			}
 
 			public object this[object key]
@@ -490,13 +490,13 @@ namespace App.Reporting
 				set
 				{
 					// An unknown key is appended at the end, which keeps insertion order.
-					if (!jjvOS9UGBKXbcsurc5B(this.table, key))
+					if (!TableContainsKey(this.table, key))
 					{
 						this.Add(key, value);
 						return;
 					}
-					eyMIEtezjCF6CdIUoNF(this.table, key, value);
-					RHV0baehLFIa8p5yJg8(this.entries, this.yOE6FxDDhG(key), new DictionaryEntry(key, value));
+					SetTableItem(this.table, key, value);
+					SetListItem(this.entries, this.IndexOfKey(key), new DictionaryEntry(key, value));
 				}
 			}
 
@@ -508,7 +508,7 @@ namespace App.Reporting
 					// Builds a new list on each call, in insertion order. Changes to it do not
 					// affect the table.
 					ArrayList keys = new ArrayList();
-					for (int i = 0; i < RIv7Ftea8q233diyAlA(this.entries); i++)
+					for (int i = 0; i < ListCount(this.entries); i++)
 					{
 						keys.Add(((DictionaryEntry)this.entries[i]).Key);
 					}
