@@ -20,7 +20,7 @@ static class Program
         writer.AutoIndent = true;
         writer.WriteKeyValueFlagged("quoted", "text", "note");
         writer.WriteEmptyLine();
-        writer.Close2();
+        writer.Close();
         Console.WriteLine("INI:\n" + text);
 
         var sections = new ColorKeyCodec.ConfigParser();
@@ -28,7 +28,7 @@ static class Program
         section.AddOrUpdateEntry("name", "value", null);
         section.AddAutoNamedEntry("a comment");
         section.UpdateEntryValue("name", "changed");
-        sections.Add2(section);
+        sections.Add(section);
         Console.WriteLine("Model: {0} section(s); [{1}] keys {2}, entries {3}, name = {4}", sections.Count, sections[0].Name,
             string.Join(",", sections["General"].GetEntryNames()), section.EntryCount, section.FindValue("name"));
 

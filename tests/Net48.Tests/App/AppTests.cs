@@ -39,7 +39,7 @@ namespace Net48.Tests
             w.WriteEmptyLine();
             Assert.Throws<InvalidOperationException>(() => w.WriteKeyValue("k", "v"));
             Assert.Throws<ArgumentException>(() => w.Indent = -1);
-            w.Close2();
+            w.Close();
             Assert.Equal(ColorKeyCodec.WriterState.Closed, w.Style);
             Assert.Throws<InvalidOperationException>(() => w.WriteName("S"));
         }
@@ -81,11 +81,11 @@ namespace Net48.Tests
         public void SectionsByNameAndPositionAndADuplicateNameIsRefused()
         {
             var c = new ColorKeyCodec.ConfigParser();
-            c.Add2(new ColorKeyCodec.ElementNode("one"));
-            c.Add2(new ColorKeyCodec.ElementNode("two"));
-            var e = Assert.Throws<ArgumentException>(() => c.Add2(new ColorKeyCodec.ElementNode("one")));
+            c.Add(new ColorKeyCodec.ElementNode("one"));
+            c.Add(new ColorKeyCodec.ElementNode("two"));
+            var e = Assert.Throws<ArgumentException>(() => c.Add(new ColorKeyCodec.ElementNode("one")));
             Assert.Equal("3172", e.Message);
-            c.Remove2("one");
+            c.Remove("one");
             Assert.Single(c);
             Assert.Equal("two", c[0].Name);
             Assert.Same(c[0], c["two"]);

@@ -66,14 +66,14 @@ namespace App.Reporting
 			/// later writes are not refused.
 			/// </summary>
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void Close2()
+			public void Close()
 			{
 				ColorKeyCodec.KeyValueWriter.CloseWriter(this.writer);
 				this.state = ColorKeyCodec.WriterState.Closed;
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void Flush2()
+			public void Flush()
 			{
 				ColorKeyCodec.KeyValueWriter.FlushWriter(this.writer);
 			}

@@ -326,7 +326,7 @@ internal sealed partial class ColorKeyCodec
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Add2(ElementNode node)
+    public void Add(ElementNode node)
     {
       if (TableContains(table, GetSectionName(node)))
       {
@@ -338,7 +338,7 @@ internal sealed partial class ColorKeyCodec
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Remove2(string name)
+    public void Remove(string name)
     {
       table.Remove(name);
     }
