@@ -17,7 +17,7 @@ static class Program
         writer.WriteValue("example document");
         writer.WriteName("General");
         writer.WriteKeyValue("name", "value");
-        writer.AutoIndent = true;
+        writer.QuoteValues = true;
         writer.WriteKeyValueFlagged("quoted", "text", "note");
         writer.WriteEmptyLine();
         writer.Close();

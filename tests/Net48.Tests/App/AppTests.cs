@@ -20,15 +20,15 @@ namespace Net48.Tests
             var text = new StringWriter();
             var w = new ColorKeyCodec.KeyValueWriter(text);
             w.WriteValue("top");
-            Assert.Equal(ColorKeyCodec.WriterState.BeforeFirstSection, w.Style);
+            Assert.Equal(ColorKeyCodec.WriterState.BeforeFirstSection, w.State);
             w.WriteAttribute("S", "note");
             w.Indent = 2;
             w.WriteKeyValue("k", "v\n1");
-            w.AutoIndent = true;
+            w.QuoteValues = true;
             w.WriteKeyValueFlagged("p", "n", "c");
             w.Indent = 0;
             w.WriteEmptyLine();
-            Assert.Equal(ColorKeyCodec.WriterState.Section, w.Style);
+            Assert.Equal(ColorKeyCodec.WriterState.Section, w.State);
             Assert.Equal(";320top3284" + "3292S3298320;320note3284" + "  k320=320v\n13284" + "  p320=320\"n\"320;320c3284" + "3284", text.ToString());
         }
 
@@ -40,7 +40,7 @@ namespace Net48.Tests
             Assert.Throws<InvalidOperationException>(() => w.WriteKeyValue("k", "v"));
             Assert.Throws<ArgumentException>(() => w.Indent = -1);
             w.Close();
-            Assert.Equal(ColorKeyCodec.WriterState.Closed, w.Style);
+            Assert.Equal(ColorKeyCodec.WriterState.Closed, w.State);
             Assert.Throws<InvalidOperationException>(() => w.WriteName("S"));
         }
 

@@ -498,7 +498,7 @@ internal sealed partial class ColorKeyCodec
       }
     }
 
-    public bool AutoIndent
+    public bool QuoteValues
     {
       [MethodImpl(MethodImplOptions.NoInlining)]
       get
@@ -512,7 +512,7 @@ internal sealed partial class ColorKeyCodec
       }
     }
 
-    public WriterState Style
+    public WriterState State
     {
       [MethodImpl(MethodImplOptions.NoInlining)]
       get
