@@ -14,11 +14,11 @@ static class Program
     {
         var text = new StringWriter();
         var writer = new ColorKeyCodec.KeyValueWriter(text);
-        writer.WriteValue("example document");
-        writer.WriteName("General");
+        writer.WriteComment("example document");
+        writer.WriteSection("General");
         writer.WriteKeyValue("name", "value");
         writer.QuoteValues = true;
-        writer.WriteKeyValueFlagged("quoted", "text", "note");
+        writer.WriteKeyValue("quoted", "text", "note");
         writer.WriteEmptyLine();
         writer.Close();
         Console.WriteLine("INI:\n" + text);

@@ -19,13 +19,13 @@ namespace Net48.Tests
         {
             var text = new StringWriter();
             var w = new ColorKeyCodec.KeyValueWriter(text);
-            w.WriteValue("top");
+            w.WriteComment("top");
             Assert.Equal(ColorKeyCodec.WriterState.BeforeFirstSection, w.State);
-            w.WriteAttribute("S", "note");
+            w.WriteSection("S", "note");
             w.Indent = 2;
             w.WriteKeyValue("k", "v\n1");
             w.QuoteValues = true;
-            w.WriteKeyValueFlagged("p", "n", "c");
+            w.WriteKeyValue("p", "n", "c");
             w.Indent = 0;
             w.WriteEmptyLine();
             Assert.Equal(ColorKeyCodec.WriterState.Section, w.State);
@@ -41,7 +41,7 @@ namespace Net48.Tests
             Assert.Throws<ArgumentException>(() => w.Indent = -1);
             w.Close();
             Assert.Equal(ColorKeyCodec.WriterState.Closed, w.State);
-            Assert.Throws<InvalidOperationException>(() => w.WriteName("S"));
+            Assert.Throws<InvalidOperationException>(() => w.WriteSection("S"));
         }
 
         [Fact]

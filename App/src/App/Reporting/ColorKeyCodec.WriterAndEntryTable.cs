@@ -85,12 +85,12 @@ namespace App.Reporting
 			}
 
 			/// <summary>
-			/// Writes a section header, which is the only kind of line (with WriteAttribute) that
+			/// Writes a section header, which is the only kind of line (with its overload) that
 			/// moves the writer into the Section state. Key/value lines are refused until one of
 			/// them has run.
 			/// </summary>
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void WriteName(string name)
+			public void WriteSection(string name)
 			{
 				this.EnsureNotClosed();
 				this.state = ColorKeyCodec.WriterState.Section;
@@ -98,15 +98,15 @@ namespace App.Reporting
 			}
 
 			/// <summary>
-			/// A section header followed by an optional note; a null value adds nothing after the
+			/// A section header followed by an optional note; a null comment adds nothing after the
 			/// header.
 			/// </summary>
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void WriteAttribute(string name, string value)
+			public void WriteSection(string name, string comment)
 			{
 				this.EnsureNotClosed();
 				this.state = ColorKeyCodec.WriterState.Section;
-				this.WriteLineInternal((string)ColorKeyCodec.KeyValueWriter.ConcatFour(ColorKeyCodec.KeyValueWriter.GetText(3292), name, ColorKeyCodec.KeyValueWriter.GetText(3298), this.FormatOptions(value)));
+				this.WriteLineInternal((string)ColorKeyCodec.KeyValueWriter.ConcatFour(ColorKeyCodec.KeyValueWriter.GetText(3292), name, ColorKeyCodec.KeyValueWriter.GetText(3298), this.FormatComment(comment)));
 			}
 
 			/// <summary>
@@ -129,20 +129,19 @@ namespace App.Reporting
 			}
 
 			/// <summary>
-			/// Same layout as WriteKeyValue, but the prefix takes the key's place, the quoted name
-			/// takes the value's place, and the value becomes a trailing note.
+			/// Same layout as WriteKeyValue(name, value), with the comment as a trailing note.
 			/// </summary>
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void WriteKeyValueFlagged(string nameSpacePrefix, string name, string value)
+			public void WriteKeyValue(string key, string value, string comment)
 			{
 				this.EnsureWritable();
 				object[] array = new object[6];
-				array[0] = nameSpacePrefix;
+				array[0] = key;
 				array[1] = StringResources.Resolver.BVbCN2uCM(320);
 				array[2] = this.keyValueSeparator;
 				array[3] = StringResources.Resolver.BVbCN2uCM(320);
-				array[4] = this.Quote(name);
-				array[5] = this.FormatOptions(value);
+				array[4] = this.Quote(value);
+				array[5] = this.FormatComment(comment);
 				this.WriteLineInternal((string)ColorKeyCodec.KeyValueWriter.ConcatArray(array));
 			}
 
@@ -166,19 +165,19 @@ namespace App.Reporting
 			/// argument writes an empty line instead of a bare separator.
 			/// </summary>
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void WriteValue(string writhespace)
+			public void WriteComment(string comment)
 			{
 				this.EnsureNotClosed();
 				if (this.state == ColorKeyCodec.WriterState.Start)
 				{
 					this.state = ColorKeyCodec.WriterState.BeforeFirstSection;
 				}
-				if (writhespace == null)
+				if (comment == null)
 				{
 					this.WriteLineInternal("");
 					return;
 				}
-				this.WriteLineInternal((string)ColorKeyCodec.KeyValueWriter.ConcatObjects(this.separator, ColorKeyCodec.KeyValueWriter.GetText(320), writhespace));
+				this.WriteLineInternal((string)ColorKeyCodec.KeyValueWriter.ConcatObjects(this.separator, ColorKeyCodec.KeyValueWriter.GetText(320), comment));
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
@@ -257,7 +256,7 @@ namespace App.Reporting
 			/// A null value yields an empty string so that callers append no trailing note.
 			/// </summary>
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			private string FormatOptions(string value)
+			private string FormatComment(string value)
 			{
 				if (value == null)
 				{
