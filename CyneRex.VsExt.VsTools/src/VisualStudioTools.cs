@@ -426,7 +426,7 @@ namespace CyneRex.VsExt.VsTools
 			// block releases every other entry. It stays -1 when the DTE came from a Solution,
 			// because the returned DTE is then a separate reference and the Solution itself must
 			// still be released.
-			int objectIndexReleased = -1;
+			int returnedObjectIndex = -1;
 			try
 			{
 				for (int objectIndex = 0; objectIndex < runningObjects.Count; objectIndex++)
@@ -473,7 +473,7 @@ namespace CyneRex.VsExt.VsTools
 						}
 
 						if (!(runningObject is Solution))
-							objectIndexReleased = objectIndex;
+							returnedObjectIndex = objectIndex;
 
 						return new LaunchedVisualStudio(dte, port);
 					}
@@ -495,7 +495,7 @@ namespace CyneRex.VsExt.VsTools
 			finally
 			{
 				for (int objectIndex = 0; objectIndex < runningObjects.Count; objectIndex++)
-					if (objectIndex != objectIndexReleased)
+					if (objectIndex != returnedObjectIndex)
 						ReleaseComObject(runningObjects[objectIndex]);
 			}
 		}
