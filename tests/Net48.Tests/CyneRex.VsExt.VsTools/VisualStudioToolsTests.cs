@@ -20,7 +20,7 @@ namespace Net48.Tests
         private const string SdkProject = "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><OutputType>Exe</OutputType>" +
             "<TargetFramework>net48</TargetFramework>{0}</PropertyGroup></Project>";
 
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "p007-" + Guid.NewGuid().ToString("N"));
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "VsTools-" + Guid.NewGuid().ToString("N"));
 
         static VisualStudioToolsTests()
         {
